@@ -1,0 +1,11 @@
+/*
+ * Lists the page display tones: normal, night or sepia.
+ */
+namespace PdfCentral.Core;
+
+public enum PageTone
+{
+    Normal,
+    Night,
+    Sepia,
+}

@@ -1,0 +1,9 @@
+namespace PdfCentral.Core;
+
+public enum SignatureStatus
+{
+    Valid,
+    Warning,
+    Invalid,
+    Unknown,
+}
