@@ -5,18 +5,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ControlzEx.Theming;
 using PdfCentral.Core;
-using Fluent;
 
 namespace PdfCentral.Controls;
 
-public enum ZoomMode { Custom, FitWidth, FitPage }
-
 public partial class DocumentView : UserControl, IDisposable
 {
-    private enum SidebarPane { Pages, Bookmarks, Signatures, Comments }
-
     public async Task<string> LayoutTestAsync()
     {
         var sb = new StringBuilder();

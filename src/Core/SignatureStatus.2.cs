@@ -1,9 +1,0 @@
-namespace PdfCentral.Core;
-
-public enum SignatureStatus
-{
-    Valid,
-    Warning,
-    Invalid,
-    Unknown,
-}
