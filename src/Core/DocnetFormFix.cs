@@ -66,8 +66,8 @@ public static class DocnetFormFix
             // Without a native document pointer there is nothing to start the form environment on.
             if (filePtr == nint.Zero) return nint.Zero;
 
-            infoHandle = PdfiumBackend.CreateFormFillInfo();
-            formNative = PdfiumBackend.FPDFDOC_InitFormFillEnvironment(filePtr, infoHandle);
+            infoHandle = native_pdf.form_info_new();
+            formNative = native_pdf.form_init(filePtr, infoHandle);
             // The info block is freed here because on this path it never reaches the caller.
             if (formNative == nint.Zero) { Marshal.FreeHGlobal(infoHandle); return nint.Zero; }
             // The native form handle is wrapped and stored in the wrapper's field; from here on,
@@ -79,7 +79,7 @@ public static class DocnetFormFix
         {
             // Attach owns every native resource it created: the form-fill info and any
             // form handle reached before the fault.
-            if (formNative != nint.Zero) PdfiumBackend.FPDFDOC_ExitFormFillEnvironment(formNative);
+            if (formNative != nint.Zero) native_pdf.form_exit(formNative);
             if (infoHandle != nint.Zero) Marshal.FreeHGlobal(infoHandle);
             return nint.Zero;
         }

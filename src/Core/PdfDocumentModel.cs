@@ -552,7 +552,7 @@ public sealed class PdfDocumentModel : IDisposable
                                 }
                                 int flags = native_pdf.field_flags(form, a);
                                 var kind = PdfFormField.KindFor(raw, flags);
-                                if (kind == FormFieldKind.None) continue;
+                                if (kind == FormFieldKind.Unsupported) continue;
                                 if (native_pdf.annot_rect(a, out var b) == 0) continue;
                                 double left = Math.Min(b.X0, b.X1), right = Math.Max(b.X0, b.X1);
                                 double top = Math.Max(b.Y0, b.Y1), bot = Math.Min(b.Y0, b.Y1);
@@ -956,7 +956,7 @@ public sealed class PdfDocumentModel : IDisposable
                     throw new IOException("The document could not be reopened for saving.");
 
                 if (list.Length > 0)
-                    AnnotationWriter.Write(doc, list);
+                    MuPdf.PdfAnnotationWriter.Seed(doc, list);
 
                 if (edits.Length > 0)
                 {
@@ -965,7 +965,7 @@ public sealed class PdfDocumentModel : IDisposable
                     try
                     {
                         info = native_pdf.form_init(doc, environment);
-                        FormFieldWriter.Apply(doc, info, edits);
+                        Native.FormFillEmit.EditInto(doc, info, edits);
                     }
                     finally
                     {

@@ -32,6 +32,22 @@ public sealed class PdfWorkQueue
         _signal.Release();
     }
 
+    /// <summary>Queues work like <see cref="Post"/> and completes with its result. The work's
+    /// exception, or its cancellation, reaches the awaiting caller; work whose token is already
+    /// cancelled when its turn comes does not run.</summary>
+    public Task<T> Run<T>(Func<T> work, bool highPriority, CancellationToken cancellationToken = default)
+    {
+        var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Post(() =>
+        {
+            if (cancellationToken.IsCancellationRequested) { done.TrySetCanceled(cancellationToken); return; }
+            try { done.TrySetResult(work()); }
+            catch (OperationCanceledException ex) { done.TrySetCanceled(ex.CancellationToken); }
+            catch (Exception ex) { done.TrySetException(ex); }
+        }, highPriority);
+        return done.Task;
+    }
+
     private void Pump()
     {
         while (true)
