@@ -54,9 +54,7 @@ public static class UsageReporting
         if (!userAllows || BlockedByPolicy) return;
         try
         {
-            Settings st = SettingsManager.Load();
-            if (string.IsNullOrEmpty(st.UsageReportingAnsweredVersion)) return; // never asked
-            if (string.IsNullOrEmpty(pingUrl) || !DataToolSection.LooksLikeFeed(pingUrl)) return;
+            if (string.IsNullOrEmpty(pingUrl)) return;
 
             int batch;
             Uri uri;
