@@ -290,52 +290,6 @@ public partial class DocumentView
 
     // ----- Text-markup from selection ---------------------------------------
 
-    private void ApplyTextMarkupFromSelection()
-    {
-        // A negative `_selStartPage` means there is no selection. Equal start and end positions on
-        // the same page mean an empty one.
-        if (!IsTextMarkupTool(_tool) || _selStartPage < 0) return;
-        var (ap, ai, bp, bi) = OrderedSelection();
-        if (ap == bp && ai == bi) return;
-
-        var kind = _tool switch
-        {
-            MarkupTool.Underline => AnnotKind.Underline,
-            MarkupTool.StrikeOut => AnnotKind.StrikeOut,
-            MarkupTool.Squiggly => AnnotKind.Squiggly,
-            _ => AnnotKind.Highlight
-        };
-
-        var produced = new List<PdfAnnotation>();
-        // Middle pages are covered from their first box to their end. Only the first page starts
-        // at `ai` and only the last page stops at `bi`.
-        for (int p = ap; p <= bp; p++)
-        {
-            var t = TextFor(p, expandOcr: false);
-            if (t == null) continue;
-            int s = p == ap ? ai : 0;
-            int e = p == bp ? bi : t.Boxes.Length;
-            // one quad per visual text line keeps the markup aligned with the glyphs
-            var quads = LineRects(t, s, e).Where(r => r.Width > 0.5 && r.Height > 0.5).ToArray();
-            if (quads.Length == 0) continue;
-            produced.Add(new PdfAnnotation
-            {
-                Page = p, Kind = kind,
-                Color = MarkupColor,
-                Opacity = kind == AnnotKind.Highlight ? Math.Clamp(MarkupOpacity, 0.15, 1) : 1.0,
-                Thickness = MarkupThickness,
-                Author = Environment.UserName,
-                Quads = quads,
-                CoveredText = SafeSubstring(t.Text, s, e - s)
-            });
-        }
-        if (produced.Count == 0) return;
-        // Each page's markup is added separately, so each one gets its own undo entry.
-        foreach (var a in produced)
-            AddAnnot(a, coalesce: true);
-        ClearSelection();              // annotation takes over the gesture's role
-    }
-
     private static string SafeSubstring(string? s, int start, int length)
     {
         // Start and length are clamped rather than trusted. For example, with a 10-character
