@@ -276,7 +276,7 @@ namespace PdfCentral.Controls
 
         private void ActivateLink(PageLink link)
         {
-            if (link.Kind == LinkKind.Goto)
+            if (link.Kind == LinkKind.PageDest)
             {
                 NavigateToDest(link.TargetPage, link.TargetYUpPts);
                 return;

@@ -105,7 +105,7 @@ namespace PdfCentral.Controls
             Check(File.Exists(savePath), "the filled copy was written");
 
             sb.AppendLine("writer trace:");
-            sb.Append(Core.Pdfium.FormWriterTrace);
+            sb.Append(Native.FormFillEmit.EditResultLog);
 
             // ----- reopen and make sure every value is really in the file ---
             var reopened = await PdfDocumentModel.OpenAsync(savePath, _ => null);
