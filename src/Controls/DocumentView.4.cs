@@ -132,7 +132,7 @@ public partial class DocumentView : UserControl, IDisposable
         {
             // render at exactly the needed scale — crisp text
             full = await Model.RenderPageAsync(page, scale,
-                () => _wantedPages.ContainsKey(page), highQuality: true, tone: _tone);
+                () => _wantedPages.ContainsKey(page), highPriority: true, tone: _tone);
         }
         catch { /* render failed — stale image stays */ }
         // The key leaves the pending set before the disposed check, so a render that ends this way
@@ -380,7 +380,8 @@ public partial class DocumentView : UserControl, IDisposable
     }
 
     public void NextPage() => GoToPage(CurrentPage + 1);
-    public void PrevPage() => GoToPage(CurrentPage - 1);
+    // In a facing row the current page is the right one, so the previous row starts before the row's first page.
+    public void PrevPage() => GoToPage(RowStart(CurrentPage) - 1);
 
     /// <summary>Rotate the whole document view by the given degrees (display only).</summary>
     public void RotateView(int deltaDegrees)

@@ -89,8 +89,8 @@ public partial class DocumentView : UserControl, IDisposable
     /// True during a selection drag; BuildContextMenu shows nothing while it is set.
     /// </summary>
     private bool _dragging;
-    private (int, int, Point)? _pressedLink;
-    private (int, int)? _hoverLink;
+    private (int page, int idx, Point start)? _pressedLink;
+    private (int page, int idx)? _hoverLink;
     private bool _syncingPane;
     private System.Threading.CancellationTokenSource? _searchCts;
     private bool _searchDone;
@@ -324,15 +324,8 @@ public partial class DocumentView : UserControl, IDisposable
         // Every check appends a PASS or FAIL line and counts failures for the closing total.
         void ok(string what, bool pass) { log.AppendLine($"{(pass ? "PASS" : "FAIL")}  {what}"); if (!pass) { fails++; } }
         void note(string what) => log.AppendLine($"      {what}");
-        // Turns page coordinates into canvas coordinates by adding the Margin of the selection
-        // shape in the first page Grid. With no such shape, the point is returned unchanged.
-        Point whereCanvas(double x, double y)
-        {
-            var s = Sheet.Children.OfType<Grid>().First(g => g.Tag is int).Children
-                .OfType<System.Windows.Shapes.Shape>().FirstOrDefault(sh => sh.Tag as string == "sel");
-            if (s == null) { return new Point(x, y); }
-            return new Point(x + s.Margin.Left, y + s.Margin.Top);
-        }
+        // Turns a point on page 1, in page points, into the canvas point over it.
+        Point whereCanvas(double x, double y) => PagePtsToCanvas(0, new Point(x, y));
 
         // -- Right-click on a real selection ------------------------------------
         var pageText = await Model.GetPageTextAsync(0, true);
