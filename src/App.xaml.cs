@@ -428,6 +428,7 @@ public partial class App : Application
             {
                 // The files now belong to the running copy; this process exits before counting a
                 // usage run or creating a window.
+                if (InstanceReportPath != null) WriteInstanceReport("handed off to the running instance", files);
                 Shutdown();
                 return;
             }
@@ -489,6 +490,18 @@ public partial class App : Application
         // The whole table is returned as one string; the caller writes it to the --plan-selftest
         // path in a single call.
         return sb.ToString();
+    }
+
+    /// <summary>Writes the --instance-report: what this launch did, its process id and its files.</summary>
+    internal static void WriteInstanceReport(string role, IEnumerable<string> files)
+    {
+        try
+        {
+            File.WriteAllText(InstanceReportPath!,
+                $"role: {role}{Environment.NewLine}pid: {Environment.ProcessId}{Environment.NewLine}" +
+                $"primary: {Core.SingleInstance.IsPrimary}{Environment.NewLine}files: {string.Join(" | ", files)}{Environment.NewLine}");
+        }
+        catch (Exception ex) { LogCrash(ex); }
     }
 
     /// <summary>
