@@ -13,7 +13,7 @@ namespace PdfCentral.Core;
 
 internal static class native_pdf
 {
-    /// <summary>A rectangle as PDFium's two corners (x0, y0) and (x1, y1), y up.</summary>
+    /// <summary>PDFium's FS_RECTF (left, top, right, bottom, y up) as two corners (x0, y0) and (x1, y1).</summary>
     [StructLayout(LayoutKind.Sequential)]
     public struct Corners { public float X0, Y0, X1, Y1; }
 
@@ -65,12 +65,7 @@ internal static class native_pdf
     public static string annot_string(nint annot, string key) => Text((b, n) => FPDFAnnot_GetStringValue(annot, key, b, n), Encoding.Unicode);
     [DllImport(Lib, EntryPoint = "FPDFAnnot_GetColor")] public static extern int annot_color(nint annot, int type, out uint r, out uint g, out uint b, out uint a);
 
-    public static int annot_rect(nint annot, out Corners rect)
-    {
-        int ok = FPDFAnnot_GetRect(annot, out var r);
-        rect = new Corners { X0 = r.left, Y0 = r.top, X1 = r.right, Y1 = r.bottom };
-        return ok;
-    }
+    [DllImport(Lib, EntryPoint = "FPDFAnnot_GetRect")] public static extern int annot_rect(nint annot, out Corners rect);
 
     // Forms
     /// <summary>

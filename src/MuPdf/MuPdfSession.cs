@@ -2,7 +2,7 @@
  * The PDFium calls PdfAnnotationWriter makes to add annotations to an open document: pages,
  * annotation creation and properties, quads and ink strokes, and text objects drawn into an
  * annotation's appearance. The structs match PDFium's FS_POINTF, FS_QUADPOINTSF and FS_RECTF.
- * Functions that FormFillEmit also calls are reached through PdfiumNative.
+ * Functions that other layers share are reached through PdfiumNative.
  */
 using System.Runtime.InteropServices;
 using static PdfCentral.Native.PdfiumNative;
@@ -35,17 +35,18 @@ internal static class MuPdfSession
     [DllImport(Lib, EntryPoint = "FPDFAnnot_AppendAttachmentPoints")] public static extern int AppendQuad(nint annot, ref PdfQuad quad);
     [DllImport(Lib, EntryPoint = "FPDFAnnot_AddInkStroke")] public static extern int AddInkStroke(nint annot, PdfPoint[] points, nuint count);
 
+    [DllImport(Lib, EntryPoint = "FPDF_GetPageHeightF")] public static extern float GetPageHeight(nint page);
+    [DllImport(Lib, EntryPoint = "FPDFPageObj_NewTextObj")] public static extern nint NewTextObject(nint doc, string font, float size);
+    [DllImport(Lib, EntryPoint = "FPDFText_SetText")] public static extern int SetText(nint textObject, [MarshalAs(UnmanagedType.LPWStr)] string text);
+    [DllImport(Lib, EntryPoint = "FPDFPageObj_SetFillColor")] public static extern int SetFillColor(nint obj, uint r, uint g, uint b, uint a);
+    [DllImport(Lib, EntryPoint = "FPDFPageObj_Transform")] public static extern void Transform(nint obj, double a, double b, double c, double d, double e, double f);
+    [DllImport(Lib, EntryPoint = "FPDFAnnot_AppendObject")] public static extern int AppendObject(nint annot, nint obj);
+    [DllImport(Lib, EntryPoint = "FPDFPageObj_Destroy")] public static extern void DestroyObject(nint obj);
+
     public static nint LoadPage(nint doc, int index) => FPDF_LoadPage(doc, index);
-    public static float GetPageHeight(nint page) => FPDF_GetPageHeightF(page);
     public static void ClosePage(nint page) => FPDF_ClosePage(page);
     public static void CloseAnnotation(nint annot) => FPDFPage_CloseAnnot(annot);
     public static int SetAnnotationString(nint annot, string key, string value) => FPDFAnnot_SetStringValue(annot, key, value);
-    public static nint NewTextObject(nint doc, string font, float size) => FPDFPageObj_NewTextObj(doc, font, size);
-    public static int SetText(nint textObject, string text) => FPDFText_SetText(textObject, text);
-    public static int SetFillColor(nint obj, uint r, uint g, uint b, uint a) => FPDFPageObj_SetFillColor(obj, r, g, b, a);
-    public static void Transform(nint obj, double a, double b, double c, double d, double e, double f) => FPDFPageObj_Transform(obj, a, b, c, d, e, f);
-    public static int AppendObject(nint annot, nint obj) => FPDFAnnot_AppendObject(annot, obj);
-    public static void DestroyObject(nint obj) => FPDFPageObj_Destroy(obj);
 
     /// <summary>Writes the page's changed objects back into its content stream.</summary>
     public static void CommitPage(nint page) => FPDFPage_GenerateContent(page);

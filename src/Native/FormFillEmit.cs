@@ -7,7 +7,8 @@ namespace PdfCentral.Native;
 /// Writes form-field values onto a document through PDFium's annotation APIs.
 /// <para>
 /// - Text / combo / list: <c>FPDFAnnot_SetStringValue("V")</c>, then the widget's appearance is redrawn.
-/// - CheckBox / RadioButton: <c>FPDFAnnot_SetStringValue("V")</c> and
+/// - CheckBox / RadioButton: a click through the form environment when the state differs, which
+///   writes /V and /AS as names; without one, <c>FPDFAnnot_SetStringValue("V")</c> and
 ///   <c>FPDFAnnot_SetStringValue("AS", v)</c>.
 /// </para>
 /// </summary>
@@ -36,7 +37,6 @@ internal static class FormFillEmit
             try
             {
                 if (formEnv != nint.Zero) PdfiumNative.FORM_OnAfterLoadPage(page, formEnv);
-                float pageH = PdfiumNative.FPDF_GetPageHeightF(page);
 
                 foreach (FormFieldEdit e in group)
                 {
@@ -45,7 +45,7 @@ internal static class FormFillEmit
                         continue;
                     try
                     {
-                        bool ok = ApplyOne(formDoc, annot, pageH, e, log);
+                        bool ok = ApplyOne(formEnv, page, annot, e, log);
                         if (ok) applied++;
                     }
                     finally
@@ -54,6 +54,12 @@ internal static class FormFillEmit
                     }
                 }
                 PdfiumNative.FPDFPage_GenerateContent(page);
+                // Loaded again, the page's widgets that lost their appearance get one drawn from /V.
+                if (formEnv != nint.Zero)
+                {
+                    PdfiumNative.FORM_OnBeforeClosePage(page, formEnv);
+                    PdfiumNative.FORM_OnAfterLoadPage(page, formEnv);
+                }
             }
             finally
             {
@@ -66,14 +72,28 @@ internal static class FormFillEmit
     }
 
     /// <summary>Dispatches by field kind: text-like ? SetStringValue(/V); check/radio ? toggling.</summary>
-    private static bool ApplyOne(nint doc, nint annot, float pageH, FormFieldEdit e, StringBuilder log)
+    private static bool ApplyOne(nint formEnv, nint page, nint annot, FormFieldEdit e, StringBuilder log)
     {
         switch (e.Kind)
         {
             case FormFieldKind.CheckBox:
             case FormFieldKind.RadioButton:
-                // Check/radio on/off lives in the /AS appearance-state key.
+                // Check/radio on/off lives in the /AS appearance-state key, a name like /V. PDFium
+                // writes names only through the form environment, where a click toggles the widget.
                 string want = string.IsNullOrEmpty(e.Value) ? "Off" : e.Value;  // "Off" = unchecked
+                if (formEnv != nint.Zero)
+                {
+                    bool on = want != "Off";
+                    if ((PdfiumNative.FPDFAnnot_IsChecked(formEnv, annot) != 0) != on && native_pdf.annot_rect(annot, out var b) != 0)
+                    {
+                        double x = (b.X0 + b.X1) / 2, y = (b.Y0 + b.Y1) / 2;
+                        PdfiumNative.FORM_OnLButtonDown(formEnv, page, 0, x, y);
+                        PdfiumNative.FORM_OnLButtonUp(formEnv, page, 0, x, y);
+                    }
+                    bool done = (PdfiumNative.FPDFAnnot_IsChecked(formEnv, annot) != 0) == on;
+                    log.AppendLine($"      {e.Name}: clicked to {want}: {(done ? "ok" : "refused")}");
+                    return done;
+                }
                 int rVal = PdfiumNative.FPDFAnnot_SetStringValue(annot, "V", want);
                 int rAs = PdfiumNative.FPDFAnnot_SetStringValue(annot, "AS", want);
                 log.AppendLine($"      {e.Name}: SetStringValue V={rVal} AS={rAs}");
@@ -85,7 +105,7 @@ internal static class FormFillEmit
             case FormFieldKind.ListBox:
                 int r = PdfiumNative.FPDFAnnot_SetStringValue(annot, "V", e.Value ?? "");
                 log.AppendLine($"      {e.Name}: SetStringValue V={r}");
-                RegenerateAppearance(doc, annot, pageH, e);
+                RegenerateAppearance(annot);
                 return r != 0;
 
             default:
@@ -98,97 +118,10 @@ internal static class FormFillEmit
 
     #region Generate appearance
     /// <summary>
-    /// Redraws the widget's appearance: removes its current objects, then adds one Helvetica
-    /// text object per value line, black, 2 pt in from the left edge of the widget rect.
-    /// Single-line values are centered vertically; multiline values start at the top and
-    /// move down one leading per line.
+    /// Drops the widget's appearance, which still shows the old value. PDFium draws page objects
+    /// into ink and stamp appearances only, so the widget's new appearance is drawn from /V by the
+    /// form environment when EditInto loads the page again.
     /// </summary>
-    private static void RegenerateAppearance(nint doc, nint annot, float pageH, FormFieldEdit e)
-    {
-        string text = e.Value ?? "";
-        if (PdfiumNative.FPDFAnnot_GetRect(annot, out PdfiumNative.FS_RECTF r) == 0)
-            return;
-
-        float left = Math.Min(r.left, r.right);
-        float right = Math.Max(r.left, r.right);
-        float bottom = Math.Min(r.bottom, r.top);
-        float top = Math.Max(r.bottom, r.top);
-        double w = right - left;
-        double h = top - bottom;
-        if (w < 2 || h < 2)
-            return;
-
-        for (int i = PdfiumNative.FPDFAnnot_GetObjectCount(annot) - 1; i >= 0; i--)
-            PdfiumNative.FPDFAnnot_RemoveObject(annot, i);
-
-        double fontSize = e.FontSize > 0 ? e.FontSize : 11.0;
-        if (fontSize > h - 3) fontSize = Math.Max(6, h - 3); // keep the text inside narrow widget rects
-        bool multiline = e.Kind == FormFieldKind.MultilineText;
-        List<string> lines;
-        if (!multiline)
-        {
-            lines = new List<string> { text };
-        }
-        else
-        {
-            lines = WrapText(text, w - 4, fontSize);
-        }
-
-        double leading = fontSize * 1.2;
-        double baseY = multiline
-            ? (top - fontSize - 2)
-            : (bottom + (h - fontSize) / 2.0 + fontSize * 0.18);
-
-        foreach (string line in lines)
-        {
-            if (baseY < bottom - 1) break;
-            nint font = PdfiumNative.FPDFPageObj_NewTextObj(doc, "Helvetica", (float)fontSize);
-            if (font == nint.Zero) return;
-            if (PdfiumNative.FPDFText_SetText(font, line) == 0) { PdfiumNative.FPDFPageObj_Destroy(font); return; }
-            PdfiumNative.FPDFPageObj_SetFillColor(font, 0, 0, 0, 255);
-            // baseline at x=2
-            PdfiumNative.FPDFPageObj_Transform(font, 1, 0, 0, 1, left + 2, baseY);
-            int ins = PdfiumNative.FPDFAnnot_AppendObject(annot, font);
-            if (ins == 0) { PdfiumNative.FPDFPageObj_Destroy(font); return; }
-            baseY -= leading;
-        }
-    }
-    #endregion
-
-    #region Font
-    /// <summary>Greedy word-wrap for multiline values, using an approximate character width
-    /// of half the font size.</summary>
-    private static List<string> WrapText(string text, double maxWidth, double fontSize)
-    {
-        var result = new List<string>();
-        double approxCharWidth = fontSize * 0.5;
-        int maxChars = Math.Max(1, (int)(maxWidth / Math.Max(0.1, approxCharWidth)));
-
-        foreach (string para in (text ?? "").Replace("\r\n", "\n").Split('\n'))
-        {
-            if (para.Length == 0)
-            {
-                result.Add("");
-                continue;
-            }
-            string[] words = para.Split(' ');
-            string current = "";
-            foreach (string word in words)
-            {
-                string trial = current.Length == 0 ? word : current + " " + word;
-                if (trial.Length <= maxChars)
-                {
-                    current = trial;
-                }
-                else
-                {
-                    if (current.Length > 0) result.Add(current);
-                    current = word;
-                }
-            }
-            if (current.Length > 0) result.Add(current);
-        }
-        return result;
-    }
+    private static void RegenerateAppearance(nint annot) => PdfiumNative.FPDFAnnot_SetAP(annot, 0, null);
     #endregion
 }
