@@ -3,8 +3,23 @@ using Xunit;
 
 namespace PdfCentral.Tests;
 
+[Collection("AppData")]
 public class SettingsTests
 {
+    [Fact]
+    public void LoadTakesTheLegacySettingsAndFallsBackToDefaultsOnACorruptFile()
+    {
+        var home = Directory.CreateTempSubdirectory().FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
+        Directory.CreateDirectory(Path.Combine(home, "PdfViewer"));
+        File.WriteAllText(Path.Combine(home, "PdfViewer", "settings.json"), "{ \"WindowWidth\": 777 }");
+
+        Assert.Equal(777, AppSettings.Load().WindowWidth);
+        Assert.True(File.Exists(Path.Combine(AppSettings.Dir, "settings.json")));
+        File.WriteAllText(Path.Combine(AppSettings.Dir, "settings.json"), "{ not json");
+        Assert.Equal(1280, AppSettings.Load().WindowWidth);
+    }
+
     [Fact]
     public void ViewStatesAreKeyedByFullPathMostRecentFirstAndCapped()
     {

@@ -58,6 +58,23 @@ public class SignatureTests
         Assert.False(newer.LaterRevisionsSigned);
     }
 
+    [Fact]
+    public void TheDictionaryScannerReadsNestedEscapedAndUnicodeEntries()
+    {
+        string text = "%PDF-1.7\n3 0 obj\n<< /FT /Sig /T (Field A) /V 7 0 R >>\nendobj\n" +
+            "7 0 obj\n<< /Type /Sig /Name <FEFF004A00F6> /Reason (a \\(b\\) c\\101) /Location (Lab#1)\n" +
+            "/Prop_Build << /Filter << /Name /Adobe.PPKLite >> /App << /Name /Signer#20App /REx (2.1) >> >>\n" +
+            "/Reference [ << /TransformMethod /DocMDP >> ] /ByteRange [0 0 0 0] /Contents <0000> >>\nendobj\n";
+        int gap = text.IndexOf("/Contents <", StringComparison.Ordinal) + "/Contents ".Length;
+
+        var found = SignatureDictScanner.FindByContents(Encoding.Latin1.GetBytes(text), new[] { 0, gap, gap + 6, text.Length - gap - 6 });
+
+        Assert.Equal(("Field A", "Jö", "a (b) cA", "Lab#1"), (found.FieldName, found.Name, found.Reason, found.Location));
+        Assert.Equal(("", "Signer App", "2.1"), (found.Filter, found.Producer, found.ProducerApp));
+        Assert.True(found.HasDocMdp);
+        Assert.Equal("", SignatureDictScanner.FindByContents(Encoding.Latin1.GetBytes(text), new[] { 0, 5, 9, 1 }).Name);
+    }
+
     /// <summary>Opens the file through the PDFium layer and validates each signature as the document model does.</summary>
     private static PdfSignature[] Validate(byte[] pdf)
     {

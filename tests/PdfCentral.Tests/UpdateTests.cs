@@ -7,6 +7,7 @@ using Xunit;
 
 namespace PdfCentral.Tests;
 
+[Collection("AppData")]
 public class UpdateTests
 {
     [Theory]
