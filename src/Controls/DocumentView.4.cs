@@ -134,7 +134,7 @@ public partial class DocumentView : UserControl, IDisposable
             full = await Model.RenderPageAsync(page, scale,
                 () => _wantedPages.ContainsKey(page), highPriority: true, tone: _tone);
         }
-        catch { /* render failed — stale image stays */ }
+        catch { _pendingRenders.Remove(key); return; /* render failed — stale image stays */ }
         // The key leaves the pending set before the disposed check, so a render that ends this way
         // never stays marked as pending.
         _pendingRenders.Remove(key);
@@ -394,6 +394,7 @@ public partial class DocumentView : UserControl, IDisposable
             // Re-fitting relays out the pages at the new zoom; GoToPage then brings back the page
             // that was current.
             ReapplyFit();
+            Relayout();   // the fitted zoom may be unchanged, and SetZoom then lays nothing out
             GoToPage(page);
         }
         else

@@ -98,6 +98,7 @@ public sealed class UpdateService
             return UpdateCheckResult.Failed($"The update information lists no release for {PlatformKey}.");
         if (!Version.TryParse(release.Version ?? manifest.Latest, out var latest))
             return UpdateCheckResult.Failed("The update information gives no valid version.");
+        if (latest.Build < 0) latest = new Version(latest.Major, latest.Minor, 0); // shown with three parts
 
         bool unsupported = Version.TryParse(release.MinSupportedVersion, out var min) && current < min;
         bool skipped = Version.TryParse(_settings.SkippedUpdateVersion, out var skip) && latest <= skip;
