@@ -333,11 +333,11 @@ internal static class PdfAnnotationWriter
         => (rect.Left, rect.Right, pageHeightPts - rect.Top, pageHeightPts - rect.Bottom);
 
     /// <summary>A line as a single two-point stroke.</summary>
-    private static List<Point[]> LineStrokes(PdfAnnotation a) =>
+    internal static List<Point[]> LineStrokes(PdfAnnotation a) =>
         new() { new[] { a.Bounds.TopLeft, a.Bounds.BottomRight } };
 
     /// <summary>Line plus two barbs back from the head at 0.45 rad either side, so the annotation renders as an arrow in any viewer.</summary>
-    private static List<Point[]> ArrowStrokes(PdfAnnotation a)
+    internal static List<Point[]> ArrowStrokes(PdfAnnotation a)
     {
         // The head is always placed at the bottom-right corner of Bounds and the tail at the
         // top-left.
