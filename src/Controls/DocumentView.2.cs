@@ -461,12 +461,11 @@ namespace PdfCentral.Controls
                     // has none.
                     var on = string.IsNullOrEmpty(f.ExportValue) ? "Yes" : f.ExportValue;
 
-                    // Ticked when the current value is non-empty and not "Off" in any letter case:
-                    // "" and "off" give unticked, "Yes" gives ticked.
+                    // Ticked when the current value is this widget's own on value: a radio group
+                    // valued "blue" ticks only its "blue" widget.
                     var check = new CheckBox
                     {
-                        IsChecked = !CurrentValue(f).Equals("Off", StringComparison.OrdinalIgnoreCase)
-                                    && CurrentValue(f).Length > 0,
+                        IsChecked = CurrentValue(f) == on,
                         IsEnabled = !f.ReadOnly,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = System.Windows.VerticalAlignment.Center,

@@ -6,9 +6,11 @@ namespace PdfCentral.Native;
 /// <summary>
 /// Writes form-field values onto a document through PDFium's annotation APIs.
 /// <para>
-/// - Text / combo / list: <c>FPDFAnnot_SetStringValue("V")</c>, then the widget's appearance is redrawn.
+/// - Text / combo / list: typed, or picked from the options, through the form environment, which
+///   writes the field's value and redraws its widgets when focus ends; without one,
+///   <c>FPDFAnnot_SetStringValue("V")</c>, then the widget's appearance is redrawn.
 /// - CheckBox / RadioButton: a click through the form environment when the state differs, which
-///   writes /V and /AS as names; without one, <c>FPDFAnnot_SetStringValue("V")</c> and
+///   writes /V and /AS as names, and focus ended so the click stands before the next; without one, <c>FPDFAnnot_SetStringValue("V")</c> and
 ///   <c>FPDFAnnot_SetStringValue("AS", v)</c>.
 /// </para>
 /// </summary>
@@ -71,7 +73,7 @@ internal static class FormFillEmit
         return applied;
     }
 
-    /// <summary>Dispatches by field kind: text-like ? SetStringValue(/V); check/radio ? toggling.</summary>
+    /// <summary>Dispatches by field kind: text-like: typed or picked; check/radio: toggling.</summary>
     private static bool ApplyOne(nint formEnv, nint page, nint annot, FormFieldEdit e, StringBuilder log)
     {
         switch (e.Kind)
@@ -89,6 +91,7 @@ internal static class FormFillEmit
                         double x = (b.X0 + b.X1) / 2, y = (b.Y0 + b.Y1) / 2;
                         PdfiumNative.FORM_OnLButtonDown(formEnv, page, 0, x, y);
                         PdfiumNative.FORM_OnLButtonUp(formEnv, page, 0, x, y);
+                        PdfiumNative.FORM_ForceToKillFocus(formEnv);
                     }
                     bool done = (PdfiumNative.FPDFAnnot_IsChecked(formEnv, annot) != 0) == on;
                     log.AppendLine($"      {e.Name}: clicked to {want}: {(done ? "ok" : "refused")}");
@@ -103,6 +106,26 @@ internal static class FormFillEmit
             case FormFieldKind.MultilineText:
             case FormFieldKind.ComboBox:
             case FormFieldKind.ListBox:
+                // Through the form environment the value goes to the field, which may be the
+                // widget's parent, and every widget of the field is redrawn when focus ends: a
+                // listed option is picked by its index, anything else typed over the old text.
+                if (formEnv != nint.Zero && PdfiumNative.FORM_SetFocusedAnnot(formEnv, annot) != 0)
+                {
+                    int pick = -1;
+                    if (e.Kind is FormFieldKind.ComboBox or FormFieldKind.ListBox)
+                        for (int i = native_pdf.field_options(formEnv, annot) - 1; i >= 0 && pick < 0; i--)
+                            if (native_pdf.field_option(formEnv, annot, i) == e.Value) pick = i;
+                    if (pick >= 0)
+                        PdfiumNative.FORM_SetIndexSelected(formEnv, page, pick, 1);
+                    else
+                    {
+                        PdfiumNative.FORM_SelectAllText(formEnv, page);
+                        PdfiumNative.FORM_ReplaceSelection(formEnv, page, e.Value ?? "");
+                    }
+                    PdfiumNative.FORM_ForceToKillFocus(formEnv);
+                    log.AppendLine($"      {e.Name}: {(pick >= 0 ? "picked" : "typed")} '{e.Value}'");
+                    return true;
+                }
                 int r = PdfiumNative.FPDFAnnot_SetStringValue(annot, "V", e.Value ?? "");
                 log.AppendLine($"      {e.Name}: SetStringValue V={r}");
                 RegenerateAppearance(annot);

@@ -25,6 +25,11 @@ internal static class PdfiumNative
     [DllImport(Lib)] public static extern int FPDFAnnot_IsChecked(nint form, nint annot);
     [DllImport(Lib)] public static extern int FORM_OnLButtonDown(nint form, nint page, int modifiers, double x, double y);
     [DllImport(Lib)] public static extern int FORM_OnLButtonUp(nint form, nint page, int modifiers, double x, double y);
+    [DllImport(Lib)] public static extern int FORM_ForceToKillFocus(nint form);
+    [DllImport(Lib)] public static extern int FORM_SetFocusedAnnot(nint form, nint annot);
+    [DllImport(Lib)] public static extern int FORM_SelectAllText(nint form, nint page);
+    [DllImport(Lib)] public static extern void FORM_ReplaceSelection(nint form, nint page, [MarshalAs(UnmanagedType.LPWStr)] string text);
+    [DllImport(Lib)] public static extern int FORM_SetIndexSelected(nint form, nint page, int index, int selected);
     /// <summary>Sets the appearance stream of a mode (0: normal); a null value removes it.</summary>
     [DllImport(Lib)] public static extern int FPDFAnnot_SetAP(nint annot, int mode, [MarshalAs(UnmanagedType.LPWStr)] string? value);
 
