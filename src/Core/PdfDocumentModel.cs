@@ -365,6 +365,26 @@ public sealed class PdfDocumentModel : IDisposable
             return hits;
         }, false, ct);
 
+    /// <summary>A rectangle in PDF user space, given by two corners, as the loaded page is shown.</summary>
+    private static Rect Shown(nint page, native_pdf.Corners c)
+    {
+        var (x0, y0) = Native.PdfiumNative.ToShown(page, c.X0, c.Y0);
+        var (x1, y1) = Native.PdfiumNative.ToShown(page, c.X1, c.Y1);
+        return new Rect(new Point(x0, y0), new Point(x1, y1));
+    }
+
+    /// <summary>
+    /// A destination's position as NavigateToDest reads it: up from the bottom of the page as
+    /// shown. On a rotated page that height comes from the destination's x.
+    /// </summary>
+    private static double ShownYUp(nint doc, int page, double x, double y)
+    {
+        var pg = native_pdf.load_page(doc, page);
+        if (pg == IntPtr.Zero) return y;
+        try { return Native.PdfiumNative.ShownHeight(pg) - Native.PdfiumNative.ToShown(pg, x, y).Y; }
+        finally { native_pdf.page_free(pg); }
+    }
+
     private nint EnsureNative()
     {
         if (_nativeDoc != IntPtr.Zero || _disposed) return _nativeDoc;
@@ -420,9 +440,9 @@ public sealed class PdfDocumentModel : IDisposable
             if (dest != IntPtr.Zero)
             {
                 node.PageIndex = native_pdf.dest_index(doc, dest);
-                if (native_pdf.dest_location(dest, out _, out int hasY, out _, out _, out float y, out _) != 0
+                if (native_pdf.dest_location(dest, out _, out int hasY, out _, out float x, out float y, out _) != 0
                     && hasY != 0)
-                    node.YUpPts = y;
+                    node.YUpPts = ShownYUp(doc, node.PageIndex, x, y);
             }
 
             Walk(doc, it, node.Children, depth + 1, ref budget);
@@ -445,8 +465,6 @@ public sealed class PdfDocumentModel : IDisposable
             var doc = EnsureNative();
             if (doc != IntPtr.Zero)
             {
-                if (!_pageSizeKnown[page]) EnsureSizes(page, 1);
-                double pageH = _pageHeightsPts[page];
                 var pg = native_pdf.load_page(doc, page);
                 if (pg != IntPtr.Zero)
                 {
@@ -464,7 +482,7 @@ public sealed class PdfDocumentModel : IDisposable
                             double top = Math.Max(rc.Y0, rc.Y1), bot = Math.Min(rc.Y0, rc.Y1);
                             if (right - left < 0.5 || top - bot < 0.5) continue;
 
-                            var item = new PageLink { RectPts = new Rect(left, pageH - top, right - left, top - bot) };
+                            var item = new PageLink { RectPts = Shown(pg, rc) };
                             nint dest = native_pdf.link_dest(doc, link);
                             string? uri = null;
                             if (dest == IntPtr.Zero)
@@ -483,9 +501,9 @@ public sealed class PdfDocumentModel : IDisposable
                             {
                                 item.Kind = LinkKind.PageDest;
                                 item.TargetPage = native_pdf.dest_index(doc, dest);
-                                if (native_pdf.dest_location(dest, out _, out int hasY, out _, out _, out float y, out _) != 0
+                                if (native_pdf.dest_location(dest, out _, out int hasY, out _, out float x, out float y, out _) != 0
                                     && hasY != 0)
-                                    item.TargetYUpPts = y;
+                                    item.TargetYUpPts = ShownYUp(doc, item.TargetPage, x, y);
                                 if (item.TargetPage < 0) continue;
                             }
                             else
@@ -525,8 +543,6 @@ public sealed class PdfDocumentModel : IDisposable
             var doc = EnsureNative();
             if (doc != IntPtr.Zero)
             {
-                if (!_pageSizeKnown[page]) EnsureSizes(page, 1);
-                double pageH = _pageHeightsPts[page];
                 var form = EnsureForm(doc);
                 var pg = native_pdf.load_page(doc, page);
                 if (pg != IntPtr.Zero && form != IntPtr.Zero)
@@ -567,7 +583,7 @@ public sealed class PdfDocumentModel : IDisposable
                                     Required = (flags & FfRequired) != 0,
                                     ExportValue = native_pdf.field_export(form, a),
                                     ControlIndex = native_pdf.field_control(form, a),
-                                    Rect = new Rect(left, pageH - top, right - left, top - bot)
+                                    Rect = Shown(pg, b)
                                 };
                                 if (kind == FormFieldKind.ComboBox || kind == FormFieldKind.ListBox)
                                 {
@@ -702,8 +718,6 @@ public sealed class PdfDocumentModel : IDisposable
             var doc = EnsureNative();
             if (doc != IntPtr.Zero)
             {
-                if (!_pageSizeKnown[page]) EnsureSizes(page, 1);
-                double pageH = _pageHeightsPts[page];
                 var form = EnsureForm(doc);
                 var pg = native_pdf.load_page(doc, page);
                 if (pg != IntPtr.Zero)
@@ -732,7 +746,7 @@ public sealed class PdfDocumentModel : IDisposable
                                 if (string.IsNullOrEmpty(name)) name = native_pdf.annot_string(a, "T");
                                 found.Add(new SigWidget
                                 {
-                                    Rect = new Rect(left, pageH - top, right - left, top - bot),
+                                    Rect = Shown(pg, b),
                                     FieldName = name ?? ""
                                 });
                             }
@@ -889,8 +903,6 @@ public sealed class PdfDocumentModel : IDisposable
                     if (pg == IntPtr.Zero) continue;
                     try
                     {
-                        if (!_pageSizeKnown[p]) EnsureSizes(p, 1);
-                        double pageH = _pageHeightsPts[p];
                         int n = native_pdf.page_annot_count(pg);
                         for (int i = 0; i < n; i++)
                         {
@@ -911,11 +923,7 @@ public sealed class PdfDocumentModel : IDisposable
                                 if (native_pdf.annot_color(a, 0, out uint r, out uint gr, out uint b, out _) != 0)
                                     item.Color = Color.FromRgb((byte)r, (byte)gr, (byte)b);
                                 if (native_pdf.annot_rect(a, out var rc) != 0)
-                                {
-                                    double l = Math.Min(rc.X0, rc.X1), right = Math.Max(rc.X0, rc.X1);
-                                    double top = Math.Max(rc.Y0, rc.Y1), bot = Math.Min(rc.Y0, rc.Y1);
-                                    item.Bounds = new Rect(l, pageH - top, Math.Max(0, right - l), Math.Max(0, top - bot));
-                                }
+                                    item.Bounds = Shown(pg, rc);
                                 found.Add(item);
                             }
                             finally { native_pdf.page_annot_free(a); }

@@ -35,7 +35,6 @@ internal static class MuPdfSession
     [DllImport(Lib, EntryPoint = "FPDFAnnot_AppendAttachmentPoints")] public static extern int AppendQuad(nint annot, ref PdfQuad quad);
     [DllImport(Lib, EntryPoint = "FPDFAnnot_AddInkStroke")] public static extern int AddInkStroke(nint annot, PdfPoint[] points, nuint count);
 
-    [DllImport(Lib, EntryPoint = "FPDF_GetPageHeightF")] public static extern float GetPageHeight(nint page);
     [DllImport(Lib, EntryPoint = "FPDFPageObj_NewTextObj")] public static extern nint NewTextObject(nint doc, string font, float size);
     [DllImport(Lib, EntryPoint = "FPDFText_SetText")] public static extern int SetText(nint textObject, [MarshalAs(UnmanagedType.LPWStr)] string text);
     [DllImport(Lib, EntryPoint = "FPDFPageObj_SetFillColor")] public static extern int SetFillColor(nint obj, uint r, uint g, uint b, uint a);

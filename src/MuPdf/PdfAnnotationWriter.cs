@@ -2,8 +2,8 @@
  * Turns the app's annotations into native PDF annotations through MuPdfSession, one page at a
  * time. Seed groups annotations by page and loads each page once. Add picks a writer by kind for
  * every annotation, and the page is then committed, refreshed and closed. Each writer creates an
- * annotation, sets the shared fields in ApplyCommon, sets colour and border, adds geometry flipped
- * from top-left to bottom-up coordinates, sizes its rectangle through Refit, and always closes the
+ * annotation, sets the shared fields in ApplyCommon, sets colour and border, adds geometry mapped
+ * from the page as shown to PDF user space, sizes its rectangle through Refit, and always closes the
  * handle. Lines and arrows are stored as ink strokes, and text boxes as stamps whose text is drawn
  * as objects.
  */
@@ -13,12 +13,14 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using PdfCentral.Core;
+using PdfCentral.Native;
 
 namespace PdfCentral.MuPdf;
 
 /// <summary>
 /// Writes our annotations into the pages of an open document as standard PDF annotations.
-/// Coordinates arrive in top-left page points and are flipped to PDF's bottom-up space here.
+/// Coordinates arrive in points on the page as shown (rotation applied, top-left origin) and are
+/// mapped to PDF user space here.
 /// </summary>
 internal static class PdfAnnotationWriter
 {
@@ -45,13 +47,11 @@ internal static class PdfAnnotationWriter
             if (page == IntPtr.Zero) continue;
             try
             {
-                // Every writer needs this to flip y: a top-left y becomes height - y.
-                float height = MuPdfSession.GetPageHeight(page);
                 foreach (var annotation in pageGroup)
                 {
                     // A failing annotation does not stop the rest of the page, and the page is
                     // still committed.
-                    try { Add(doc, page, height, annotation); } catch { /* skip a bad one */ }
+                    try { Add(doc, page, annotation); } catch { /* skip a bad one */ }
                 }
                 // Commit and refresh run once, after all the page's annotations are added; the
                 // finally closes the page even if they throw.
@@ -68,47 +68,47 @@ internal static class PdfAnnotationWriter
     /// <summary>
     /// Kinds not listed write nothing.
     /// </summary>
-    private static void Add(nint doc, nint page, float pageHeightPts, PdfAnnotation a)
+    private static void Add(nint doc, nint page, PdfAnnotation a)
     {
         switch (a.Kind)
         {
             case AnnotKind.Highlight:
-                AddTextMarkup(page, pageHeightPts, a, SubtypeHighlight);
+                AddTextMarkup(page, a, SubtypeHighlight);
                 break;
             case AnnotKind.Underline:
-                AddTextMarkup(page, pageHeightPts, a, SubtypeUnderline);
+                AddTextMarkup(page, a, SubtypeUnderline);
                 break;
             case AnnotKind.StrikeOut:
-                AddTextMarkup(page, pageHeightPts, a, SubtypeStrikeOut);
+                AddTextMarkup(page, a, SubtypeStrikeOut);
                 break;
             case AnnotKind.Squiggly:
-                AddTextMarkup(page, pageHeightPts, a, SubtypeSquiggly);
+                AddTextMarkup(page, a, SubtypeSquiggly);
                 break;
             case AnnotKind.Ink:
-                AddInk(page, pageHeightPts, a, a.Strokes);
+                AddInk(page, a, a.Strokes);
                 break;
             case AnnotKind.Line:
-                AddInk(page, pageHeightPts, a, LineStrokes(a));
+                AddInk(page, a, LineStrokes(a));
                 break;
             case AnnotKind.Arrow:
-                AddInk(page, pageHeightPts, a, ArrowStrokes(a));
+                AddInk(page, a, ArrowStrokes(a));
                 break;
             case AnnotKind.Square:
-                AddShape(page, pageHeightPts, a, SubtypeSquare);
+                AddShape(page, a, SubtypeSquare);
                 break;
             case AnnotKind.Circle:
-                AddShape(page, pageHeightPts, a, SubtypeCircle);
+                AddShape(page, a, SubtypeCircle);
                 break;
             case AnnotKind.Note:
-                AddNote(page, pageHeightPts, a);
+                AddNote(page, a);
                 break;
             case AnnotKind.FreeText:
-                AddFreeText(doc, page, pageHeightPts, a);
+                AddFreeText(doc, page, a);
                 break;
         }
     }
 
-    private static void AddTextMarkup(nint page, float pageHeightPts, PdfAnnotation a, int subtype)
+    private static void AddTextMarkup(nint page, PdfAnnotation a, int subtype)
     {
         // A markup without quads writes nothing at all.
         if (a.Quads.Length == 0) return;
@@ -125,25 +125,25 @@ internal static class PdfAnnotationWriter
             Rect bounds = Rect.Empty;
             foreach (var q in a.Quads)
             {
-                var (l, r, top, bottom) = ToBottomUp(q, pageHeightPts);
-                // For a line rect with top 100 and bottom 112 on a 792-point page, the upper
-                // corners get y 692 and the lower ones y 680.
+                var (l, r, top, bottom) = ToBottomUp(q, page);
+                // For a line rect with top 100 and bottom 112 on an unrotated 792-point page, the
+                // upper corners get y 692 and the lower ones y 680.
                 var quad = new MuPdfSession.PdfQuad
                 {
                     ul_x = (float)l, ul_y = (float)top, ur_x = (float)r, ur_y = (float)top,
                     ll_x = (float)l, ll_y = (float)bottom, lr_x = (float)r, lr_y = (float)bottom
                 };
                 MuPdfSession.AppendQuad(annot, ref quad);
-                // Bounds are collected in top-left space because Refit does the flip itself.
+                // Bounds are collected in shown space because Refit does the mapping itself.
                 bounds.Union(q);
             }
             // The rectangle encloses all quads with 1 point to spare on each side.
-            Refit(annot, bounds, pageHeightPts, 1);
+            Refit(annot, page, bounds, 1);
         }
         finally { MuPdfSession.CloseAnnotation(annot); }
     }
 
-    private static void AddInk(nint page, float pageHeightPts, PdfAnnotation a, List<Point[]> strokes)
+    private static void AddInk(nint page, PdfAnnotation a, List<Point[]> strokes)
     {
         if (strokes == null || strokes.Count == 0) return;
         nint annot = MuPdfSession.CreateAnnotation(page, SubtypeInk);
@@ -163,9 +163,9 @@ internal static class PdfAnnotationWriter
                 var pts = new MuPdfSession.PdfPoint[stroke.Length];
                 for (int i = 0; i < stroke.Length; i++)
                 {
-                    // x is unchanged and y is flipped: (50, 100) on a 792-point page becomes (50,
-                    // 692).
-                    pts[i] = new MuPdfSession.PdfPoint { x = (float)stroke[i].X, y = (float)(pageHeightPts - stroke[i].Y) };
+                    // Mapped to user space: (50, 100) on an unrotated 792-point page becomes (50, 692).
+                    var (x, y) = PdfiumNative.ToUser(page, stroke[i].X, stroke[i].Y);
+                    pts[i] = new MuPdfSession.PdfPoint { x = (float)x, y = (float)y };
                     // A tiny rect per point lets Union grow the bounds from bare points.
                     bounds.Union(new Rect(stroke[i].X, stroke[i].Y, 0.01, 0.01));
                 }
@@ -173,12 +173,12 @@ internal static class PdfAnnotationWriter
             }
             // Padding of thickness + 2 keeps a wide stroke inside the rectangle; thickness 2 pads
             // 4 points each side.
-            Refit(annot, bounds, pageHeightPts, a.Thickness + 2);
+            Refit(annot, page, bounds, a.Thickness + 2);
         }
         finally { MuPdfSession.CloseAnnotation(annot); }
     }
 
-    private static void AddShape(nint page, float pageHeightPts, PdfAnnotation a, int subtype)
+    private static void AddShape(nint page, PdfAnnotation a, int subtype)
     {
         nint annot = MuPdfSession.CreateAnnotation(page, subtype);
         if (annot == IntPtr.Zero) return;
@@ -194,12 +194,12 @@ internal static class PdfAnnotationWriter
             MuPdfSession.SetBorder(annot, 0f, 0f, (float)a.Thickness);
             // Half the border width plus one point, so a border centred on the edge stays inside;
             // thickness 4 pads by 3.
-            Refit(annot, a.Bounds, pageHeightPts, a.Thickness / 2 + 1);
+            Refit(annot, page, a.Bounds, a.Thickness / 2 + 1);
         }
         finally { MuPdfSession.CloseAnnotation(annot); }
     }
 
-    private static void AddNote(nint page, float pageHeightPts, PdfAnnotation a)
+    private static void AddNote(nint page, PdfAnnotation a)
     {
         nint annot = MuPdfSession.CreateAnnotation(page, SubtypeText);
         if (annot == IntPtr.Zero) return;
@@ -212,12 +212,12 @@ internal static class PdfAnnotationWriter
             // The note is a fixed 20 by 20 point square at the top-left of Bounds, whatever size
             // Bounds has.
             var rect = new Rect(a.Bounds.X, a.Bounds.Y, 20, 20);
-            Refit(annot, rect, pageHeightPts, 0);
+            Refit(annot, page, rect, 0);
         }
         finally { MuPdfSession.CloseAnnotation(annot); }
     }
 
-    private static void AddFreeText(nint doc, nint page, float pageHeightPts, PdfAnnotation a)
+    private static void AddFreeText(nint doc, nint page, PdfAnnotation a)
     {
         // Null or empty text writes no annotation.
         string text = a.Contents ?? "";
@@ -231,17 +231,17 @@ internal static class PdfAnnotationWriter
             // The text is drawn as one text object per wrapped line inside the annotation.
             ApplyCommon(annot, a);
             // The box gets exactly Bounds, with no padding.
-            Refit(annot, a.Bounds, pageHeightPts, 0);
+            Refit(annot, page, a.Bounds, 0);
             double lineHeight = a.FontSize * 1.25;
             var lines = WrapLines(text, a.Bounds.Width, a.FontSize);
-            // With Bounds top 100, font 12 and page height 792, the first baseline is 792 - 100 -
-            // 12 = 680, and each later line drops 12 * 1.25 = 15 points.
-            double lineY = pageHeightPts - a.Bounds.Top - a.FontSize; // baseline of the first line, bottom-up
+            // With Bounds top 100 and font 12, the first baseline is 100 + 12 = 112 down the shown
+            // page, and each later line drops 12 * 1.25 = 15 points.
+            double lineY = a.Bounds.Top + a.FontSize; // baseline of the first line, as shown
             foreach (var line in lines)
             {
-                // With Bounds bottom 160 on the same page, the limit is 792 - 160 - 1 = 631, so
-                // baselines 680, 665, 650 and 635 are drawn and 620 stops the loop.
-                if (lineY < pageHeightPts - a.Bounds.Bottom - 1) break; // lines below the box are dropped
+                // With Bounds bottom 160, the limit is 160 + 1 = 161, so baselines 112, 127, 142
+                // and 157 are drawn and 172 stops the loop.
+                if (lineY > a.Bounds.Bottom + 1) break; // lines below the box are dropped
                 nint textObject = MuPdfSession.NewTextObject(doc, "Helvetica", (float)a.FontSize);
                 // On any failure the remaining lines are abandoned; lines already appended stay,
                 // and the finally still closes the annotation.
@@ -252,15 +252,19 @@ internal static class PdfAnnotationWriter
                     return;
                 }
                 MuPdfSession.SetFillColor(textObject, (uint)a.Color.R, (uint)a.Color.G, (uint)a.Color.B, 255);
-                // Translation only: 2 points in from the box's left edge at the current baseline,
-                // with x the same in both coordinate spaces.
-                MuPdfSession.Transform(textObject, 1, 0, 0, 1, a.Bounds.Left + 2, lineY);
+                // 2 points in from the box's left edge at the current baseline, upright as the page
+                // is shown: the text's x and y axes are mapped 100 points along each.
+                var o = PdfiumNative.ToUser(page, a.Bounds.Left + 2, lineY);
+                var x = PdfiumNative.ToUser(page, a.Bounds.Left + 102, lineY);
+                var y = PdfiumNative.ToUser(page, a.Bounds.Left + 2, lineY - 100);
+                MuPdfSession.Transform(textObject, (x.X - o.X) / 100, (x.Y - o.Y) / 100,
+                                       (y.X - o.X) / 100, (y.Y - o.Y) / 100, o.X, o.Y);
                 if (MuPdfSession.AppendObject(annot, textObject) == 0)
                 {
                     MuPdfSession.DestroyObject(textObject);
                     return;
                 }
-                lineY -= lineHeight;
+                lineY += lineHeight;
             }
         }
         finally { MuPdfSession.CloseAnnotation(annot); }
@@ -316,21 +320,25 @@ internal static class PdfAnnotationWriter
         MuPdfSession.SetAnnotationString(annot, "M", PdfDate(a.Created));
     }
 
-    private static void Refit(nint annot, Rect rect, float pageHeightPts, double inflate)
+    private static void Refit(nint annot, nint page, Rect rect, double inflate)
     {
         // An empty rect leaves the annotation's rectangle unset.
         if (rect.IsEmpty) return;
         var r = rect;
         // Inflating a 10 x 10 rect by 2 gives 14 x 14 around the same centre.
         r.Inflate(inflate, inflate);
-        var (l, rr, top, bottom) = ToBottomUp(r, pageHeightPts);
+        var (l, rr, top, bottom) = ToBottomUp(r, page);
         var rect2 = new MuPdfSession.PdfRect { x0 = (float)l, y0 = (float)top, x1 = (float)rr, y1 = (float)bottom };
         MuPdfSession.SetRect(annot, ref rect2);
     }
 
-    /// <summary>Page-point rect (top-left origin) ⇒ left, right, top and bottom in PDF bottom-up coordinates.</summary>
-    private static (double l, double r, double top, double bottom) ToBottomUp(Rect rect, float pageHeightPts)
-        => (rect.Left, rect.Right, pageHeightPts - rect.Top, pageHeightPts - rect.Bottom);
+    /// <summary>Shown page-point rect (top-left origin) ⇒ left, right, top and bottom in PDF user space.</summary>
+    private static (double l, double r, double top, double bottom) ToBottomUp(Rect rect, nint page)
+    {
+        var (x0, y0) = PdfiumNative.ToUser(page, rect.Left, rect.Top);
+        var (x1, y1) = PdfiumNative.ToUser(page, rect.Right, rect.Bottom);
+        return (Math.Min(x0, x1), Math.Max(x0, x1), Math.Max(y0, y1), Math.Min(y0, y1));
+    }
 
     /// <summary>A line as a single two-point stroke.</summary>
     internal static List<Point[]> LineStrokes(PdfAnnotation a) =>
