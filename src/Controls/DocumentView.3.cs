@@ -118,7 +118,8 @@ public partial class DocumentView
             _ => AnnotKind.FreeText
         };
         // The bounds start as a zero-size rectangle at the press point and grow as
-        // `MarkupMouseMove` tracks the drag.
+        // `MarkupMouseMove` tracks the drag; a line or arrow also keeps its two ends as its one
+        // stroke, from the press to the pointer.
         _draft = new PdfAnnotation
         {
             Page = pageNum, Kind = kind,
@@ -126,6 +127,7 @@ public partial class DocumentView
             Opacity = 1, Author = Environment.UserName,
             Bounds = new Rect(pagePt, pagePt)
         };
+        if (kind is AnnotKind.Line or AnnotKind.Arrow) _draft.Strokes.Add(new[] { pagePt, pagePt });
         _dragStartPagePt = pagePt;
         _draftPage = pageNum;
         _rubberBanding = true;
@@ -163,10 +165,11 @@ public partial class DocumentView
         {
             var (pn, pt) = CanvasToPage(ClampToSheet(canvasPt));
             // The rectangle is rebuilt from the fixed start point and the current point each time,
-            // so the drag can cross back over its start in any direction.
-            _draft.Bounds = _draft.Kind is AnnotKind.Line or AnnotKind.Arrow
-                ? new Rect(_dragStartPagePt, pt)
-                : NormalizedRect(_dragStartPagePt, pt);
+            // so the drag can cross back over its start in any direction. A line's stroke keeps
+            // the direction of the drag; its Bounds are the extent.
+            _draft.Bounds = NormalizedRect(_dragStartPagePt, pt);
+            if (_draft.Kind is AnnotKind.Line or AnnotKind.Arrow)
+                _draft.Strokes[0] = new[] { _dragStartPagePt, pt };
             RedrawPage(_draftPage);
             return true;
         }
@@ -448,11 +451,12 @@ public partial class DocumentView
         if (_selectedAnnot != null && _dragBefore != null)
         {
             var after = _selectedAnnot.Clone();
-            // An undo step is recorded only when bounds, quads or stroke count differ, so a click
-            // that never passed the drag threshold adds nothing.
+            // An undo step is recorded only when bounds, quads or the extent differ (a moved
+            // drawing has no bounds, only strokes), so a click that never passed the drag
+            // threshold adds nothing.
             if (after.Bounds != _dragBefore.Bounds
                 || !QuadsEqual(after.Quads, _dragBefore.Quads)
-                || after.Strokes.Count != _dragBefore.Strokes.Count)
+                || after.Extent() != _dragBefore.Extent())
             {
                 _undo.Add(new MarkupEdit { Annot = _selectedAnnot, Before = _dragBefore, After = after });
                 _redo.Clear();
@@ -481,13 +485,14 @@ public partial class DocumentView
     {
         var src = _dragBefore;
         if (src == null) return;
-        // Ink moves every stroke point, text markups move every quad, and other kinds move their
-        // bounds. Each is rebuilt from the snapshot plus the offset.
-        if (a.Kind == AnnotKind.Ink)
+        // Ink, lines and arrows move every stroke point, text markups move every quad, and every
+        // kind but ink and text markups moves its bounds. Each is rebuilt from the snapshot plus
+        // the offset.
+        if (a.Kind is AnnotKind.Ink or AnnotKind.Line or AnnotKind.Arrow)
             a.Strokes = src.Strokes.Select(s => s.Select(p => new Point(p.X + delta.X, p.Y + delta.Y)).ToArray()).ToList();
-        else if (a.IsTextMarkup)
+        if (a.IsTextMarkup)
             a.Quads = src.Quads.Select(r => new Rect(r.X + delta.X, r.Y + delta.Y, r.Width, r.Height)).ToArray();
-        else
+        else if (a.Kind != AnnotKind.Ink)
         {
             var b = src.Bounds;
             a.Bounds = new Rect(b.X + delta.X, b.Y + delta.Y, b.Width, b.Height);
@@ -503,12 +508,13 @@ public partial class DocumentView
         double l, t, r, btm;
         if (a.Kind is AnnotKind.Line or AnnotKind.Arrow)
         {
-            var from = _dragBefore!.Bounds.TopLeft;
-            var to = _dragBefore!.Bounds.BottomRight;
+            var from = _dragBefore!.Strokes[0][0];
+            var to = _dragBefore!.Strokes[0][1];
             // A line or arrow has two handles: 0 moves the start point and any other moves the end
             // point.
             if (handle == 0) from = pt; else to = pt;
-            a.Bounds = new Rect(from, to);
+            a.Strokes = new() { new[] { from, to } };
+            a.Bounds = NormalizedRect(from, to);
             return;
         }
         l = b.Left; t = b.Top; r = b.Right; btm = b.Bottom;
@@ -554,7 +560,7 @@ public partial class DocumentView
                     break;
                 case AnnotKind.Line:
                 case AnnotKind.Arrow:
-                    if (DistanceToSegment(pt, a.Bounds.TopLeft, a.Bounds.BottomRight) <= pad + 2)
+                    if (DistanceToSegment(pt, a.Strokes[0][0], a.Strokes[0][1]) <= pad + 2)
                         return a;
                     break;
                 case AnnotKind.Circle:
@@ -620,12 +626,12 @@ public partial class DocumentView
 
     /// <summary>
     /// The array order must match the handle numbers that `ResizeAnnot` and the cursor mapping use.
-    /// Lines and arrows return only their two endpoints.
+    /// Lines and arrows return only their two endpoints, start then end.
     /// </summary>
     private static Point[] HandlePoints(PdfAnnotation a)
     {
         if (a.Kind is AnnotKind.Line or AnnotKind.Arrow)
-            return new[] { a.Bounds.TopLeft, a.Bounds.BottomRight };
+            return new[] { a.Strokes[0][0], a.Strokes[0][1] };
         var b = a.Bounds;
         return new[]
         {

@@ -344,6 +344,14 @@ public partial class DocumentView : UserControl, IDisposable
             string.IsNullOrWhiteSpace(Preview) ? Visibility.Collapsed : Visibility.Visible;
     }
 
+    // Choosing a comment goes to its page and selects it there when it is markup made here.
+    private void CommentHost_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (CommentHost.SelectedItem is not CommentVM c) return;
+        GoToPage(c.Page);
+        if (c.Annot != null) SelectAnnotPublic(c.Annot);
+    }
+
     /// <summary>
     /// Snapshots of one markup editing session. Before and After are kept apart from Annot so the
     /// session can be recorded as a single step however many intermediate states were applied.

@@ -1,7 +1,8 @@
 /*
  * Holds one markup the user made on a page, in page points with a top-left origin, ready to be
  * drawn, listed or written into the file. Which fields matter depends on Kind: text markups use
- * Quads, drawings use Strokes, and shapes, notes and text boxes use Bounds. Extent picks the
+ * Quads, drawings use Strokes, lines and arrows their one stroke from start to end with Bounds
+ * as its extent, and shapes, notes and text boxes use Bounds. Extent picks the
  * matching source for a bounding box. Clone makes an independent copy with a new Id, while
  * CopyStateFrom overwrites an existing object's editable fields so its Id stays the same.
  */
@@ -30,7 +31,7 @@ public sealed class PdfAnnotation
 
     // Text markup: one rect per covered line, in page points, top-left origin.
     public Rect[] Quads = Array.Empty<Rect>();
-    // Drawing: strokes as point lists.
+    // Drawing: strokes as point lists. Line and arrow: one stroke, start then end.
     public List<Point[]> Strokes = new();
     // Sticky note popup text / FreeText body:
     public string Contents = "";

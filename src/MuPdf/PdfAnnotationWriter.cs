@@ -340,17 +340,16 @@ internal static class PdfAnnotationWriter
         return (Math.Min(x0, x1), Math.Max(x0, x1), Math.Max(y0, y1), Math.Min(y0, y1));
     }
 
-    /// <summary>A line as a single two-point stroke.</summary>
+    /// <summary>A line as its single two-point stroke, from where it was started to where it ends.</summary>
     internal static List<Point[]> LineStrokes(PdfAnnotation a) =>
-        new() { new[] { a.Bounds.TopLeft, a.Bounds.BottomRight } };
+        new() { a.Strokes[0] };
 
     /// <summary>Line plus two barbs back from the head at 0.45 rad either side, so the annotation renders as an arrow in any viewer.</summary>
     internal static List<Point[]> ArrowStrokes(PdfAnnotation a)
     {
-        // The head is always placed at the bottom-right corner of Bounds and the tail at the
-        // top-left.
-        var start = a.Bounds.TopLeft;
-        var end = a.Bounds.BottomRight;
+        // The tail is at the start of the arrow's stroke and the head at its end, as drawn.
+        var start = a.Strokes[0][0];
+        var end = a.Strokes[0][1];
         double dx = end.X - start.X, dy = end.Y - start.Y;
         double length = Math.Sqrt(dx * dx + dy * dy);
         var line = new List<Point[]>();
