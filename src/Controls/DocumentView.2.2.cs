@@ -46,6 +46,10 @@ namespace PdfCentral.Controls
             FindBar.Visibility = Visibility.Visible;
             FindBox.Text = text ?? "";
             FindBox.CaretIndex = FindBox.Text.Length;
+            // The same text as before raises no TextChanged, so the search starts here unless it
+            // is the last query.
+            _findDebounce.Stop();
+            if (_query != FindBox.Text) StartSearch(FindBox.Text);
         }
 
         public void HideFind()
@@ -144,12 +148,15 @@ namespace PdfCentral.Controls
 
         public void FindNext()
         {
+            // Text left in the box from before the bar was closed is searched first.
+            if (_query != FindBox.Text) { SetFindText(FindBox.Text); return; }
             if (_matches.Count == 0) return;
             GoToMatch((_currentMatch + 1) % _matches.Count);
         }
 
         public void FindPrevious()
         {
+            if (_query != FindBox.Text) { SetFindText(FindBox.Text); return; }
             if (_matches.Count == 0) return;
             GoToMatch((_currentMatch - 1 + _matches.Count) % _matches.Count);
         }
@@ -173,12 +180,10 @@ namespace PdfCentral.Controls
             if (rects.Count > 0 && _tops != null)
             {
                 var first = PageRectToDisplay(m.Page, rects[0]);
-                var pageWxH = DispPts(m.Page);
                 double offsetY = _tops[m.Page] + first.Y * Scale - Scroll.ViewportHeight * 0.35;
                 Scroll.ScrollToVerticalOffset(Math.Max(0, offsetY));
 
-                double pageWidthPx = pageWxH.Width * Scale + 2;
-                double pageX = Math.Max(MarginH, (_extentW - pageWidthPx) / 2) + first.X * Scale;
+                double pageX = _lefts![m.Page] + 1 + first.X * Scale;   // the page's own left edge, in its row
                 if (pageX < Scroll.HorizontalOffset + MarginV || pageX > Scroll.HorizontalOffset + Scroll.ViewportWidth - 40)
                     Scroll.ScrollToHorizontalOffset(Math.Max(0, pageX - Scroll.ViewportWidth / 2));
             }

@@ -127,22 +127,24 @@ public partial class DocumentView : UserControl, IDisposable
         // scale can still render concurrently.
         if (_zoomSettling || _pendingRenders.Contains(key)) return;   // deferred while gesturing, or already rendering
         _pendingRenders.Add(key);
+        var tone = _tone;
         BitmapSource? full = null;
         try
         {
             // render at exactly the needed scale — crisp text
             full = await Model.RenderPageAsync(page, scale,
-                () => _wantedPages.ContainsKey(page), highPriority: true, tone: _tone);
+                () => _wantedPages.ContainsKey(page), highPriority: true, tone: tone);
         }
         catch { _pendingRenders.Remove(key); return; /* render failed — stale image stays */ }
         // The key leaves the pending set before the disposed check, so a render that ends this way
         // never stays marked as pending.
         _pendingRenders.Remove(key);
         if (_disposed) return;     // viewer closed mid-render
-        // A successful render is cached and also becomes the page's stale placeholder; a null
-        // result for a page still wanted and on screen calls EnsureBitmap again on its current
-        // visual, which then uses the scale current at that moment.
-        if (full is not null)
+        // A successful render in the view's tone is cached and also becomes the page's stale
+        // placeholder; a null result, or one in a tone the view has left since, for a page still
+        // wanted and on screen calls EnsureBitmap again on its current visual, which then uses
+        // the scale and tone current at that moment.
+        if (full is not null && tone == _tone)
         {
             AddToCache(key, full);
             _lastAny[page] = full;
@@ -411,8 +413,11 @@ public partial class DocumentView : UserControl, IDisposable
     private void UpdateCurrentPage(bool force)
     {
         if (_tops is null || Model.PageCount == 0) return;
-        // The current page is whichever one lies 40% of the way down the viewport.
-        int page = PageIndexAtY(Scroll.VerticalOffset + Math.Min(Scroll.ViewportHeight * 0.4, Scroll.ViewportHeight));
+        // The current page is whichever one lies 40% of the way down the viewport; at the top of
+        // the scroll it is the first row, and at the bottom the last.
+        int page = PageIndexAtY(Scroll.VerticalOffset <= 0 ? _tops[0]
+            : Scroll.VerticalOffset >= Scroll.ScrollableHeight ? _extentH
+            : Scroll.VerticalOffset + Math.Min(Scroll.ViewportHeight * 0.4, Scroll.ViewportHeight));
         if (page != CurrentPage || force)
         {
             CurrentPage = page;
@@ -747,9 +752,10 @@ public partial class DocumentView : UserControl, IDisposable
         RefreshSelectionAll();
     }
 
-    public void SelectAllOnCurrentPage()
+    public void SelectAllOnCurrentPage() => SelectAllOnPage(CurrentPage);
+
+    private void SelectAllOnPage(int page)
     {
-        int page = CurrentPage;
         var text = TextFor(page);
         if (text is null || text.Text.Length == 0) return;
         _selStartPage = page; _selStartIdx = 0;

@@ -151,11 +151,11 @@ public partial class DocumentView : UserControl, IDisposable
         var (page, pt) = CanvasToPage(canvasPt);
         // Any live selection wins over a markup under the pointer, because the press handler has
         // already cleared selections that the click missed.
-        if (HasSelection) { BuildSelectionMenu(menu); }
+        if (HasSelection) { BuildSelectionMenu(menu, page); }
         else
         {
             var a = AnnotAt(page, pt);
-            if (a != null) { BuildMarkupMenu(menu, a); } else { BuildPageMenu(menu); }
+            if (a != null) { BuildMarkupMenu(menu, a); } else { BuildPageMenu(menu, page); }
         }
         LastContextMenu = menu;
         // An empty menu reports false, and the caller then suppresses it.
@@ -199,7 +199,7 @@ public partial class DocumentView : UserControl, IDisposable
             .Select(o => o is MenuItem m ? m.Header as string ?? "" : "-").ToArray();
     }
 
-    private void BuildSelectionMenu(ContextMenu menu)
+    private void BuildSelectionMenu(ContextMenu menu, int page)
     {
         Add(menu, "Copy", "Ctrl+C", CopySelection);
         menu.Items.Add(new Separator());
@@ -213,7 +213,7 @@ public partial class DocumentView : UserControl, IDisposable
         Add(menu, text == null ? "Find selected text" : $"Find “{text}”", "Ctrl+F",
             FindSelectedText);
         menu.Items.Add(new Separator());
-        Add(menu, "Select all on this page", "Ctrl+A", SelectAllOnCurrentPage);
+        Add(menu, "Select all on this page", "Ctrl+A", () => SelectAllOnPage(page));
     }
 
     private void BuildMarkupMenu(ContextMenu menu, PdfAnnotation annot)
@@ -229,9 +229,9 @@ public partial class DocumentView : UserControl, IDisposable
         Add(menu, "Delete", "Del", DeleteSelectedAnnot);
     }
 
-    private void BuildPageMenu(ContextMenu menu)
+    private void BuildPageMenu(ContextMenu menu, int page)
     {
-        Add(menu, "Select all on this page", "Ctrl+A", SelectAllOnCurrentPage);
+        Add(menu, "Select all on this page", "Ctrl+A", () => SelectAllOnPage(page));
         menu.Items.Add(new Separator());
         Add(menu, "Fit page", "Ctrl+0", FitPage);
         Add(menu, "Fit width", "Ctrl+2", FitWidth);

@@ -78,9 +78,10 @@ public sealed class PdfDocumentModel : IDisposable
                 }, true);
                 break;
             }
-            catch (DocnetLoadDocumentException)
+            catch (DocnetLoadDocumentException e) when (e.ErrorCode == FpdfErrPassword)
             {
-                // encrypted or wrong password — prompt again, at most three times
+                // encrypted or wrong password — prompt again, at most three times; any other load
+                // error (not a PDF, damaged) goes to the caller
                 if (attempts >= 3) throw;
                 pwd = passwordPrompt?.Invoke(attempts > 0);
                 attempts++;
@@ -836,6 +837,7 @@ public sealed class PdfDocumentModel : IDisposable
     private const int FfReadOnly = 1 << 0;
     private const int FfRequired = 1 << 1;
 
+    private const uint FpdfErrPassword = 4;
     private const int AnnotWidget = 20;
     private const int FieldTypeUnknown = 0;
     private const int FieldTypePushButton = 1;
