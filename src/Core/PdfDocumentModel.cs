@@ -696,7 +696,7 @@ public sealed class PdfDocumentModel : IDisposable
         if (_nativeForm != IntPtr.Zero) return _nativeForm;
         try
         {
-            _nativeFormInfo = native_pdf.form_info_new();
+            if (_nativeFormInfo == IntPtr.Zero) _nativeFormInfo = native_pdf.form_info_new();
             _nativeForm = native_pdf.form_init(doc, _nativeFormInfo);
         }
         catch { _nativeForm = IntPtr.Zero; }

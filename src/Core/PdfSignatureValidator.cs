@@ -430,9 +430,9 @@ public static class PdfSignatureValidator
                 catch { macOk = false; }
 
                 sig.ContentIntact = digestOk && macOk;
-                sig.TimestampVerified = sig.ContentIntact;
-
                 var tsaCert = cms.SignerInfos.Count > 0 ? cms.SignerInfos[0].Certificate : null;
+                sig.TimestampVerified = sig.ContentIntact && tsaTrusted(tsaCert, tst);
+
                 if (tsaCert != null)
                 {
                     sig.TimestampAuthority = cnOf(tsaCert, X509NameType.SimpleName, issuer: false)
@@ -482,8 +482,10 @@ public static class PdfSignatureValidator
                     try
                     {
                         // VerifySignatureForSignerInfo checks the token signature AND that
-                        // the MessageImprint equals the digest of this signature's bytes.
-                        sig.TimestampVerified = tst.VerifySignatureForSignerInfo(si, out var tsaCert);
+                        // the MessageImprint equals the digest of this signature's bytes; the
+                        // authority's certificate must also chain to a trusted root.
+                        sig.TimestampVerified = tst.VerifySignatureForSignerInfo(si, out var tsaCert)
+                                                && tsaTrusted(tsaCert, tst);
                         if (tsaCert != null)
                         {
                             sig.TimestampAuthority = cnOf(tsaCert, X509NameType.SimpleName, issuer: false)
@@ -514,6 +516,17 @@ public static class PdfSignatureValidator
         {
             // Timestamp data is optional; never fail the whole verification.
         }
+    }
+
+    /// <summary>Whether a timestamp authority's certificate chains to a trusted root at the token's time (offline).</summary>
+    private static bool tsaTrusted(X509Certificate2? tsaCert, Rfc3161TimestampToken tst)
+    {
+        if (tsaCert == null) return false;
+        using var chain = new X509Chain();
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        chain.ChainPolicy.VerificationTime = tst.TokenInfo.Timestamp.LocalDateTime;
+        chain.ChainPolicy.ExtraStore.AddRange(tst.AsSignedCms().Certificates);
+        return chain.Build(tsaCert);
     }
 
     /// <summary>Digest the signed bytes the way an RFC 3161 TSA would for a PDF.</summary>
@@ -592,7 +605,7 @@ public static class PdfSignatureValidator
             "1.2.840.113549.1.1.12" => "RSA with PKCS#1 v1.5 (SHA-384)",
             "1.2.840.113549.1.1.13" => "RSA with PKCS#1 v1.5 (SHA-512)",
             "1.2.840.113549.1.1.10" => "RSASSA-PSS",
-            "1.2.840.10045.2.1"     => "ECDSA with SHA-256",
+            "1.2.840.10045.2.1"     => "ECDSA with " + algoName(si.DigestAlgorithm),
             "1.2.840.10045.4.3.2"   => "ECDSA with SHA-256",
             "1.2.840.10045.4.3.3"   => "ECDSA with SHA-384",
             "1.2.840.10045.4.3.4"   => "ECDSA with SHA-512",

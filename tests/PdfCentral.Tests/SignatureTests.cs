@@ -31,6 +31,18 @@ public class SignatureTests
     }
 
     [Fact]
+    public void ATimestampFromAnUntrustedAuthorityDoesNotMoveTheValidationTime()
+    {
+        // The signer's certificate expired two years ago; the token claims a time within its validity.
+        var sig = Validate(SignedPdf(stampedAt: DateTimeOffset.Now.AddYears(-3))).Single();
+
+        Assert.True(sig.HasTimestamp);
+        Assert.Equal("Test TSA", sig.TimestampAuthority);
+        Assert.False(sig.TimestampVerified);
+        Assert.False(sig.SignerInfoSummary()[1].Ok);
+    }
+
+    [Fact]
     public void OneChangedByteInsideTheSignedRangeMakesItInvalid()
     {
         var pdf = SignedPdf();
@@ -97,7 +109,7 @@ public class SignatureTests
         }
     }
 
-    private static byte[] SignedPdf()
+    private static byte[] SignedPdf(DateTimeOffset? stampedAt = null)
     {
         var objects = new[]
         {
@@ -107,7 +119,7 @@ public class SignatureTests
             "<< /Type /Annot /Subtype /Widget /FT /Sig /T (Approval) /Rect [10 10 90 40] /V 5 0 R /P 3 0 R /F 4 >>",
             SigDict("Test Signer", "Checked by test"),
         };
-        return Sign(Encoding.Latin1.GetBytes("%PDF-1.7\n%\xE2\xE3\xCF\xD3\n"), objects, 1, null);
+        return Sign(Encoding.Latin1.GetBytes("%PDF-1.7\n%\xE2\xE3\xCF\xD3\n"), objects, 1, null, stampedAt);
     }
 
     private static byte[] AppendSignedRevision(byte[] pdf)
@@ -131,9 +143,11 @@ public class SignatureTests
     /// <summary>
     /// Appends the given objects (numbered from <paramref name="firstNumber"/>, null entries skipped)
     /// with their xref section and trailer, then fills the last object's /ByteRange and /Contents
-    /// with a detached CMS signature over everything but the /Contents string.
+    /// with a detached CMS signature over everything but the /Contents string. With
+    /// <paramref name="stampedAt"/>, the signer's certificate is valid for a year either side of
+    /// it and the signature carries a timestamp token for it from a self-made authority.
     /// </summary>
-    private static byte[] Sign(byte[] before, string?[] objects, int firstNumber, int? previousXref)
+    private static byte[] Sign(byte[] before, string?[] objects, int firstNumber, int? previousXref, DateTimeOffset? stampedAt = null)
     {
         var body = new StringBuilder(Encoding.Latin1.GetString(before));
         var offsets = new List<(int number, int offset)>();
@@ -161,13 +175,35 @@ public class SignatureTests
         var signedBytes = pdf[..contents].Concat(pdf[after..]).ToArray();
         using var key = RSA.Create(2048);
         var request = new CertificateRequest("CN=Test Signer, O=Tests", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddYears(-1), DateTimeOffset.Now.AddYears(1));
+        var at = stampedAt ?? DateTimeOffset.Now;
+        using var cert = request.CreateSelfSigned(at.AddYears(-1), at.AddYears(1));
         var cms = new SignedCms(new ContentInfo(signedBytes), detached: true);
         var signer = new CmsSigner(cert);
         signer.SignedAttributes.Add(new Pkcs9SigningTime(SignedAt));
         cms.ComputeSignature(signer);
+        if (stampedAt != null)
+            cms.SignerInfos[0].AddUnsignedAttribute(new AsnEncodedData("1.2.840.113549.1.9.16.2.14",
+                TimestampToken(SHA256.HashData(cms.SignerInfos[0].GetSignature()), at)));
         Encoding.Latin1.GetBytes(Convert.ToHexString(cms.Encode())).CopyTo(pdf, contents + 1);
         return pdf;
+    }
+
+    /// <summary>An RFC 3161 token over <paramref name="hash"/> at <paramref name="at"/>, signed by a self-made authority.</summary>
+    private static byte[] TimestampToken(byte[] hash, DateTimeOffset at)
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=Test TSA", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.8") }, true));
+        using var tsa = request.CreateSelfSigned(at.AddYears(-5), at.AddYears(5));
+        var info = new Rfc3161TimestampTokenInfo(new Oid("1.2.3.4"), new Oid("2.16.840.1.101.3.4.2.1"), hash, new byte[] { 1 }, at);
+        var token = new SignedCms(new ContentInfo(new Oid("1.2.840.113549.1.9.16.1.4"), info.Encode()));
+        var signer = new CmsSigner(tsa);
+        var certId = new System.Formats.Asn1.AsnWriter(System.Formats.Asn1.AsnEncodingRules.DER);
+        using (certId.PushSequence()) using (certId.PushSequence()) using (certId.PushSequence())
+            certId.WriteOctetString(SHA256.HashData(tsa.RawData));
+        signer.SignedAttributes.Add(new AsnEncodedData("1.2.840.113549.1.9.16.2.47", certId.Encode()));
+        token.ComputeSignature(signer);
+        return token.Encode();
     }
 
     private static int LastStartXref(byte[] pdf)
