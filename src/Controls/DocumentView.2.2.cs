@@ -184,7 +184,7 @@ namespace PdfCentral.Controls
                 Scroll.ScrollToVerticalOffset(Math.Max(0, offsetY));
 
                 double pageX = _lefts![m.Page] + 1 + first.X * Scale;   // the page's own left edge, in its row
-                if (pageX < Scroll.HorizontalOffset + MarginV || pageX > Scroll.HorizontalOffset + Scroll.ViewportWidth - 40)
+                if (pageX < Scroll.HorizontalOffset + MarginH || pageX > Scroll.HorizontalOffset + Scroll.ViewportWidth - 40)
                     Scroll.ScrollToHorizontalOffset(Math.Max(0, pageX - Scroll.ViewportWidth / 2));
             }
 

@@ -265,7 +265,7 @@ public partial class DocumentView : UserControl, IDisposable
 
     private void FindSelectedText()
     {
-        var text = SelectedTextRaw();
+        var text = SelectedTextRaw()?.Trim();
         // With no usable text, the Find box opens without pre-filled text.
         if (string.IsNullOrWhiteSpace(text)) { ShowFind(); return; }
         // Only the first line is searched: "alpha\nbeta" becomes "alpha".
