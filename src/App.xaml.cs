@@ -7,6 +7,7 @@
  * interactive runs are counted for usage reporting, the main window opens, and later launches are
  * delivered to it as tabs.
  */
+using System.Globalization;
 using System.Windows;
 
 namespace PdfCentral;
@@ -240,13 +241,13 @@ public partial class App : Application
                     break;
                 case "--delay" when i + 1 < e.Args.Length:
                     // A value that does not parse is still consumed but leaves the default;
-                    // parsing uses the current culture.
-                    if (double.TryParse(e.Args[++i], out var d)) ScreenshotDelaySeconds = d;
+                    // parsing uses the invariant culture, so "2.5" is two and a half everywhere.
+                    if (double.TryParse(e.Args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) ScreenshotDelaySeconds = d;
                     break;
                 case "--screenshot-scale" when i + 1 < e.Args.Length:
                     // Values outside (0, 4.0] are silently ignored: 1.5 is kept, while 0 and 5
                     // leave ScreenshotScale at 0.
-                    if (double.TryParse(e.Args[++i], out var s) && s > 0.0 && s <= 4.0)
+                    if (double.TryParse(e.Args[++i], NumberStyles.Float, CultureInfo.InvariantCulture, out var s) && s > 0.0 && s <= 4.0)
                         ScreenshotScale = s;
                     break;
                 // ---- visual/compliance regression harness ----
