@@ -502,7 +502,8 @@ public partial class SignaturePropertiesDialog : Window
         AppendRows(sb, "Signature details", AdvancedRows.ItemsSource as IEnumerable<InfoRow>);
         AppendRows(sb, "Timestamp", TimestampRows.ItemsSource as IEnumerable<InfoRow>);
         AppendRows(sb, "Document coverage", CoverageRows.ItemsSource as IEnumerable<InfoRow>);
-        try { Clipboard.SetText(sb.ToString()); } catch { }
+        try { Clipboard.SetText(sb.ToString()); }
+        catch (Exception ex) { MessageBox.Show(this, ex.Message, "Copy failed", MessageBoxButton.OK, MessageBoxImage.Warning); }
     }
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
