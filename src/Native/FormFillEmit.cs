@@ -10,8 +10,8 @@ namespace PdfCentral.Native;
 ///   writes the field's value and redraws its widgets when focus ends; without one,
 ///   <c>FPDFAnnot_SetStringValue("V")</c>, then the widget's appearance is redrawn.
 /// - CheckBox / RadioButton: a click through the form environment when the state differs, which
-///   writes /V and /AS as names, and focus ended so the click stands before the next; without one, <c>FPDFAnnot_SetStringValue("V")</c> and
-///   <c>FPDFAnnot_SetStringValue("AS", v)</c>.
+///   writes /V and /AS as names, and focus ended so the click stands before the next; without
+///   one, <c>FPDFAnnot_SetStringValue("V")</c> and <c>FPDFAnnot_SetStringValue("AS", v)</c>.
 /// </para>
 /// </summary>
 internal static class FormFillEmit
