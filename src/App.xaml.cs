@@ -452,7 +452,7 @@ public partial class App : Application
         Core.SingleInstance.Listen(files => window.AcceptFilesFromOtherInstance(files));
     }
 
-    // ----- Update-plan truth table (rule B / I10) -----
+    // ----- Update-plan truth table -----
     // Check UpdateService.ChoosePlan over a fixed set of inputs and
     // produce a verdict table, so the portable / installed / manual paths can
     // be verified on real hardware without network access. Output is plain

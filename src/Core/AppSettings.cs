@@ -65,7 +65,7 @@ public sealed class AppSettings
     public bool UsageReporting { get; set; } = true;
 
     /// <summary>How far the user had read, per document, so reopening resumes there. Most
-    /// recent first, capped at 100 (changelog 0.5.1, backlog W1).</summary>
+    /// recent first, capped at 100 (changelog 0.5.1).</summary>
     public List<DocumentViewState> DocumentStates { get; set; } = new();
 
     /// <summary>The saved view state for a PDF, or null if it hasn't been opened before.</summary>
