@@ -60,14 +60,14 @@ public partial class DocumentView : UserControl, IDisposable
         // through when the image has no source, and FormCanvas draws over every other layer.
         // Stretch.Fill stretches a bitmap of any scale to the page's laid-out size.
         RenderOptions.SetBitmapScalingMode(pv.Img, BitmapScalingMode.HighQuality);
-        ((Grid)pv.Content).Children.Add(pv.Label);
-        ((Grid)pv.Content).Children.Add(pv.Img);
-        ((Grid)pv.Content).Children.Add(pv.LinkCanvas);
-        ((Grid)pv.Content).Children.Add(pv.AnnotCanvas);
-        ((Grid)pv.Content).Children.Add(pv.FindCanvas);
-        ((Grid)pv.Content).Children.Add(pv.SelCanvas);
-        ((Grid)pv.Content).Children.Add(pv.SigCanvas);
-        ((Grid)pv.Content).Children.Add(pv.FormCanvas);
+        pv.Content.Children.Add(pv.Label);
+        pv.Content.Children.Add(pv.Img);
+        pv.Content.Children.Add(pv.LinkCanvas);
+        pv.Content.Children.Add(pv.AnnotCanvas);
+        pv.Content.Children.Add(pv.FindCanvas);
+        pv.Content.Children.Add(pv.SelCanvas);
+        pv.Content.Children.Add(pv.SigCanvas);
+        pv.Content.Children.Add(pv.FormCanvas);
         // The white card with a 1-dip border; snapping and layout rounding keep that border on
         // whole device pixels.
         pv.Root = new Border

@@ -251,7 +251,7 @@ public sealed class PdfDocumentModel : IDisposable
                                              _thumbPin = DocnetFormFix.Attach(_thumbReader);
                                          }
                                          using var reader = _thumbReader.GetPageReader(page);
-                                         return (BitmapSource?)RenderPageBitmap(reader, PageTone.Normal);
+                                         return RenderPageBitmap(reader, PageTone.Normal);
                                      }, false);
 
     /// <summary>Everything required to rasterize one page. Run on the worker thread.</summary>
@@ -1010,10 +1010,8 @@ public sealed class PdfDocumentModel : IDisposable
     {
         foreach (var entry in _auxCache)
         {
-            var reader = entry.Item2;
-            var handle = entry.Item3;
-            reader.Dispose();
-            DocnetFormFix.Release(handle);
+            entry.Item2.Dispose();
+            DocnetFormFix.Release(entry.Item3);
         }
         _auxCache.Clear();
         _thumbReader?.Dispose();

@@ -126,11 +126,10 @@ public static class SignatureDictScanner
             string token = Encoding.Latin1.GetString(b, tokenStart, i - tokenStart);
             if (!int.TryParse(token, out int number)) return token;
             // "N G R" is a reference; otherwise the number stands alone.
-            int after = i;
             var reference = Regex.Match(Encoding.Latin1.GetString(b, i, Math.Min(24, b.Length - i)), @"^\s+(\d+)\s+R(?![^\s/<>\[\]()%])");
             if (reference.Success)
             {
-                i = after + reference.Length;
+                i += reference.Length;
                 return new Ref(number, int.Parse(reference.Groups[1].Value));
             }
             return number;

@@ -130,10 +130,9 @@ public static class SingleInstance
                     // Deliver on the UI thread; the returned window is the one the
                     // sender brings to the foreground before it exits.
                     var target = await Application.Current.Dispatcher.InvokeAsync(() => deliver(paths));
-                    nint targetHandleValue = target;
                     var reply = new StreamWriter(server, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
                     using (reply)
-                        await reply.WriteLineAsync(targetHandleValue.ToInt64().ToString());
+                        await reply.WriteLineAsync(target.ToInt64().ToString());
                     // WaitForPipeDrain lets the client read the reply before
                     // the pipe is torn down.
                     server.WaitForPipeDrain();

@@ -96,8 +96,7 @@ public static class UsageReporting
     {
         try
         {
-            var scope = InstallInfo.Scope;
-            return scope.ToString().ToLowerInvariant();
+            return InstallInfo.Scope.ToString().ToLowerInvariant();
         }
         catch { return "unknown"; }
     }

@@ -305,8 +305,7 @@ public partial class SignaturePropertiesDialog : Window
         }
         else // policies
         {
-            string pol = ExtensionText(cert, "2.5.29.32");
-            Add(rows, "Certificate policies", Or(pol, "None"));
+            Add(rows, "Certificate policies", Or(ExtensionText(cert, "2.5.29.32"), "None"));
             Add(rows, "Policy mappings", Or(ExtensionText(cert, "2.5.29.33"), "None"));
             Add(rows, "Key usage", Or(ExtensionText(cert, "2.5.29.15"), "None"));
             Add(rows, "Extended key usage", Or(ExtensionText(cert, "2.5.29.37"), "None"));

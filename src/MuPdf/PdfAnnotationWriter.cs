@@ -251,7 +251,7 @@ internal static class PdfAnnotationWriter
                     MuPdfSession.DestroyObject(textObject);
                     return;
                 }
-                MuPdfSession.SetFillColor(textObject, (uint)a.Color.R, (uint)a.Color.G, (uint)a.Color.B, 255);
+                MuPdfSession.SetFillColor(textObject, a.Color.R, a.Color.G, a.Color.B, 255);
                 // 2 points in from the box's left edge at the current baseline, upright as the page
                 // is shown: the text's x and y axes are mapped 100 points along each.
                 var o = PdfiumNative.ToUser(page, a.Bounds.Left + 2, lineY);

@@ -47,8 +47,7 @@ internal static class FormFillEmit
                         continue;
                     try
                     {
-                        bool ok = ApplyOne(formEnv, page, annot, e, log);
-                        if (ok) applied++;
+                        if (ApplyOne(formEnv, page, annot, e, log)) applied++;
                     }
                     finally
                     {
