@@ -114,8 +114,8 @@ public partial class DocumentView : UserControl, IDisposable
             // Until a bitmap arrives, the slot is 126 wide and its height follows the page's
             // aspect ratio. A 612 by 792 point page gives 126 × 792 / 612 ≈ 163. The height is
             // floored at 40, and the width is floored at 1 so a zero width cannot divide by zero.
-            _imgW = 126;
-            _imgH = Math.Max(40, 126 * estimatePts.Height / Math.Max(1, estimatePts.Width));
+            _imgW = ThumbDisplayWidth;
+            _imgH = Math.Max(40, ThumbDisplayWidth * estimatePts.Height / Math.Max(1, estimatePts.Width));
         }
 
         public BitmapSource? Bitmap
@@ -154,7 +154,7 @@ public partial class DocumentView : UserControl, IDisposable
             // Once a real bitmap exists, its measured size wins over any estimate. Changes of 0.5
             // or less raise no notification.
             if (_bmp is not null) return;
-            double h = Math.Max(40, 126 * pts.Height / Math.Max(1, pts.Width));
+            double h = Math.Max(40, ThumbDisplayWidth * pts.Height / Math.Max(1, pts.Width));
             if (Math.Abs(h - _imgH) > 0.5) { _imgH = h; Raise(nameof(ImgHeight)); }
         }
 
@@ -174,7 +174,7 @@ public partial class DocumentView : UserControl, IDisposable
             try
             {
                 // Render at the thumbnail's 126 px width in device pixels.
-                var bmp = await Model.RenderThumbAsync(item.Index, (int)Math.Round(126 * _dpiScale));
+                var bmp = await Model.RenderThumbAsync(item.Index, (int)Math.Round(ThumbDisplayWidth * _dpiScale));
                 // The await can finish after the view is disposed, so that is checked again. A
                 // null result leaves the placeholder estimate in place.
                 if (_disposed || bmp is null) return;
