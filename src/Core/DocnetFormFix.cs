@@ -62,12 +62,12 @@ public static class DocnetFormFix
             if (doc is null || FormHandleField!.GetValue(doc) is not null) return nint.Zero;
 
             var instance = InstanceProperty!.GetValue(doc);
-            nint filePtr = instance is null ? nint.Zero : (nint)NativePtrProperty!.GetValue(instance)!;
+            nint docPtr = instance is null ? nint.Zero : (nint)NativePtrProperty!.GetValue(instance)!;
             // Without a native document pointer there is nothing to start the form environment on.
-            if (filePtr == nint.Zero) return nint.Zero;
+            if (docPtr == nint.Zero) return nint.Zero;
 
             infoHandle = native_pdf.form_info_new();
-            formNative = native_pdf.form_init(filePtr, infoHandle);
+            formNative = native_pdf.form_init(docPtr, infoHandle);
             // The info block is freed here because on this path it never reaches the caller.
             if (formNative == nint.Zero) { Marshal.FreeHGlobal(infoHandle); return nint.Zero; }
             // The native form handle is wrapped and stored in the wrapper's field; from here on,

@@ -30,7 +30,7 @@ public sealed class PdfDocumentModel : IDisposable
     /// <summary>A batch of page sizes arrived (offset/count).</summary>
     public event Action<int, int>? PageSizesUpdated;
 
-    private const int PeekLimit = 4000;
+    private const int ThumbMaxHeight = 4000;
     private const int CacheSize = 2;                 // number of cached readers at other render scales
     private readonly byte[] _bytes;
     private string? _password;
@@ -246,8 +246,8 @@ public sealed class PdfDocumentModel : IDisposable
                                          {
                                              _thumbBoxWidth = Math.Max(48, boxWidth);
                                              _thumbReader = _password == null
-                                                 ? DocLib.Instance.GetDocReader(_bytes, new PageDimensions(_thumbBoxWidth, PeekLimit))
-                                                 : DocLib.Instance.GetDocReader(_bytes, _password, new PageDimensions(_thumbBoxWidth, PeekLimit));
+                                                 ? DocLib.Instance.GetDocReader(_bytes, new PageDimensions(_thumbBoxWidth, ThumbMaxHeight))
+                                                 : DocLib.Instance.GetDocReader(_bytes, _password, new PageDimensions(_thumbBoxWidth, ThumbMaxHeight));
                                              _thumbPin = DocnetFormFix.Attach(_thumbReader);
                                          }
                                          using var reader = _thumbReader.GetPageReader(page);
@@ -398,9 +398,9 @@ public sealed class PdfDocumentModel : IDisposable
     }
 
     public Task<BookmarkNode[]> GetBookmarksAsync()
-        => PdfWorkQueue.Instance.Run(Walk, false);
+        => PdfWorkQueue.Instance.Run(Bookmarks, false);
 
-    private BookmarkNode[] Walk()
+    private BookmarkNode[] Bookmarks()
     {
         if (_bookmarks != null) return _bookmarks;
         var roots = new List<BookmarkNode>();
@@ -588,7 +588,7 @@ public sealed class PdfDocumentModel : IDisposable
                                 };
                                 if (kind == FormFieldKind.ComboBox || kind == FormFieldKind.ListBox)
                                 {
-                                    int n = native_pdf.field_options(form, a);
+                                    int n = native_pdf.field_option_count(form, a);
                                     if (n > 0)
                                     {
                                         var opts = new string[n];
@@ -604,7 +604,7 @@ public sealed class PdfDocumentModel : IDisposable
                     }
                     finally
                     {
-                        native_pdf.form_pageev(pg, form);
+                        native_pdf.form_close_page(pg, form);
                         native_pdf.page_free(pg);
                     }
                 }
@@ -756,7 +756,7 @@ public sealed class PdfDocumentModel : IDisposable
                     }
                     finally
                     {
-                        if (form != IntPtr.Zero) native_pdf.form_pageev(pg, form);
+                        if (form != IntPtr.Zero) native_pdf.form_close_page(pg, form);
                         native_pdf.page_free(pg);
                     }
                 }
@@ -970,17 +970,17 @@ public sealed class PdfDocumentModel : IDisposable
 
                 if (edits.Length > 0)
                 {
-                    var environment = native_pdf.form_info_new();
-                    IntPtr info = IntPtr.Zero;
+                    var info = native_pdf.form_info_new();
+                    IntPtr formEnv = IntPtr.Zero;
                     try
                     {
-                        info = native_pdf.form_init(doc, environment);
-                        Native.FormFillEmit.EditInto(doc, info, edits);
+                        formEnv = native_pdf.form_init(doc, info);
+                        Native.FormFillEmit.EditInto(doc, formEnv, edits);
                     }
                     finally
                     {
-                        if (info != IntPtr.Zero) native_pdf.form_exit(info);
-                        Marshal.FreeHGlobal(environment);
+                        if (formEnv != IntPtr.Zero) native_pdf.form_exit(formEnv);
+                        Marshal.FreeHGlobal(info);
                     }
                 }
 

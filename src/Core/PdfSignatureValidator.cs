@@ -51,7 +51,7 @@ public static class PdfSignatureValidator
             if (!string.IsNullOrWhiteSpace(d.Name))
                 sig.SignerName = d.Name;
             if (!string.IsNullOrWhiteSpace(d.Producer))
-                sig.ProducerApp = string.IsNullOrWhiteSpace(d.ProducerApp) ? d.Producer : d.Producer + " " + d.ProducerApp;
+                sig.ProducerApp = string.IsNullOrWhiteSpace(d.ProducerVersion) ? d.Producer : d.Producer + " " + d.ProducerVersion;
             // A /DocMDP permission marks a certification signature; so does a
             // DocMDP reference in the dictionary of the first signature.
             sig.IsCertification = sig.DocMdpPermission > 0 || d.HasDocMdp && index == 0;
@@ -97,15 +97,15 @@ public static class PdfSignatureValidator
                 // compare the embedded SHA-1.
                 cmsDoc = new SignedCms();
                 cmsDoc.Decode(cmsBlob);
-                bool macOk;
-                try { cmsDoc.CheckSignature(verifySignatureOnly: true); macOk = true; }
-                catch { macOk = false; }
+                bool signatureOk;
+                try { cmsDoc.CheckSignature(verifySignatureOnly: true); signatureOk = true; }
+                catch { signatureOk = false; }
 
                 byte[] embedded = unwrapOctet(cmsDoc.ContentInfo?.Content) ?? Array.Empty<byte>();
                 byte[] computed = SHA1.HashData(signed);
                 bool digestOk = embedded.Length == computed.Length
                                 && CryptographicOperations.FixedTimeEquals(embedded, computed);
-                sig.ContentIntact = macOk && digestOk;
+                sig.ContentIntact = signatureOk && digestOk;
             }
             else if (timestamp)
             {
@@ -425,11 +425,11 @@ public static class PdfSignatureValidator
                 bool digestOk = docHash != null && imprint.Length == docHash.Length
                                 && CryptographicOperations.FixedTimeEquals(imprint, docHash);
 
-                bool macOk;
-                try { cms.CheckSignature(verifySignatureOnly: true); macOk = true; }
-                catch { macOk = false; }
+                bool signatureOk;
+                try { cms.CheckSignature(verifySignatureOnly: true); signatureOk = true; }
+                catch { signatureOk = false; }
 
-                sig.ContentIntact = digestOk && macOk;
+                sig.ContentIntact = digestOk && signatureOk;
                 var tsaCert = cms.SignerInfos.Count > 0 ? cms.SignerInfos[0].Certificate : null;
                 sig.TimestampVerified = sig.ContentIntact && tsaTrusted(tsaCert, tst);
 
@@ -500,12 +500,12 @@ public static class PdfSignatureValidator
 
                     if (string.IsNullOrWhiteSpace(sig.TimestampAuthority))
                     {
-                        var tsaSigner = tst.AsSignedCms().SignerInfos;
-                        if (tsaSigner.Count > 0 && tsaSigner[0].Certificate != null)
+                        var tsaSigners = tst.AsSignedCms().SignerInfos;
+                        if (tsaSigners.Count > 0 && tsaSigners[0].Certificate != null)
                         {
-                            sig.TimestampAuthority = cnOf(tsaSigner[0].Certificate!, X509NameType.SimpleName, issuer: false)
-                                                     ?? tsaSigner[0].Certificate!.Subject;
-                            sig.TimestampCertExpired = tsaSigner[0].Certificate!.NotAfter < DateTime.Now;
+                            sig.TimestampAuthority = cnOf(tsaSigners[0].Certificate!, X509NameType.SimpleName, issuer: false)
+                                                     ?? tsaSigners[0].Certificate!.Subject;
+                            sig.TimestampCertExpired = tsaSigners[0].Certificate!.NotAfter < DateTime.Now;
                         }
                     }
                     return;
@@ -553,18 +553,18 @@ public static class PdfSignatureValidator
             int signedEnd = byteRange.Length >= 4 ? byteRange[2] + byteRange[3] : fileBytes.Length;
 
             int revisions = 0, belongsTo = 0;
-            var marker4 = "%%EOF"u8.ToArray();
-            for (int i = 0; i <= fileBytes.Length - marker4.Length; i++)
+            var eofMarker = "%%EOF"u8.ToArray();
+            for (int i = 0; i <= fileBytes.Length - eofMarker.Length; i++)
             {
                 if (fileBytes[i] != (byte)'%') continue;
                 bool match = true;
-                for (int k = 1; k < marker4.Length; k++)
-                    if (fileBytes[i + k] != marker4[k]) { match = false; break; }
+                for (int k = 1; k < eofMarker.Length; k++)
+                    if (fileBytes[i + k] != eofMarker[k]) { match = false; break; }
                 if (!match) continue;
 
                 revisions++;
                 if (i < signedEnd) belongsTo = revisions;
-                i += marker4.Length - 1;
+                i += eofMarker.Length - 1;
             }
 
             sig.RevisionCount = Math.Max(1, revisions);

@@ -17,7 +17,7 @@ public static class SignatureDictScanner
     {
         public string FieldName = "", Filter = "", SubFilter = "", Name = "", Reason = "", Location = "", ContactInfo = "";
         /// <summary>/Prop_Build /App /Name, and its /REx version.</summary>
-        public string Producer = "", ProducerApp = "";
+        public string Producer = "", ProducerVersion = "";
         /// <summary>A /Reference entry names the DocMDP transform.</summary>
         public bool HasDocMdp;
     }
@@ -48,7 +48,7 @@ public static class SignatureDictScanner
             && build.GetValueOrDefault("App") is Dictionary<string, object?> app)
         {
             found.Producer = TextOf(app, "Name");
-            found.ProducerApp = TextOf(app, "REx");
+            found.ProducerVersion = TextOf(app, "REx");
         }
         found.HasDocMdp = sig.GetValueOrDefault("Reference") is List<object?> references
             && references.OfType<Dictionary<string, object?>>().Any(r => TextOf(r, "TransformMethod") == "DocMDP");

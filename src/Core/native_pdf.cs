@@ -84,11 +84,11 @@ internal static class native_pdf
     [DllImport(Lib, EntryPoint = "FPDFDOC_InitFormFillEnvironment")] public static extern nint form_init(nint doc, nint formInfo);
     [DllImport(Lib, EntryPoint = "FPDFDOC_ExitFormFillEnvironment")] public static extern void form_exit(nint form);
     public static void form_prepare(nint page, nint form) => FORM_OnAfterLoadPage(page, form);
-    public static void form_pageev(nint page, nint form) => FORM_OnBeforeClosePage(page, form);
+    public static void form_close_page(nint page, nint form) => FORM_OnBeforeClosePage(page, form);
     [DllImport(Lib, EntryPoint = "FPDFAnnot_GetFormFieldType")] public static extern int field_type(nint form, nint annot);
     [DllImport(Lib, EntryPoint = "FPDFAnnot_GetFormFieldFlags")] public static extern int field_flags(nint form, nint annot);
     [DllImport(Lib, EntryPoint = "FPDFAnnot_GetFormControlIndex")] public static extern int field_control(nint form, nint annot);
-    [DllImport(Lib, EntryPoint = "FPDFAnnot_GetOptionCount")] public static extern int field_options(nint form, nint annot);
+    [DllImport(Lib, EntryPoint = "FPDFAnnot_GetOptionCount")] public static extern int field_option_count(nint form, nint annot);
     [DllImport(Lib)] private static extern CULong FPDFAnnot_GetFormFieldName(nint form, nint annot, byte[]? buffer, CULong length);
     [DllImport(Lib)] private static extern CULong FPDFAnnot_GetFormFieldValue(nint form, nint annot, byte[]? buffer, CULong length);
     [DllImport(Lib)] private static extern CULong FPDFAnnot_GetFormFieldExportValue(nint form, nint annot, byte[]? buffer, CULong length);

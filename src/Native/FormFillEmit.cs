@@ -112,7 +112,7 @@ internal static class FormFillEmit
                 {
                     int pick = -1;
                     if (e.Kind is FormFieldKind.ComboBox or FormFieldKind.ListBox)
-                        for (int i = native_pdf.field_options(formEnv, annot) - 1; i >= 0 && pick < 0; i--)
+                        for (int i = native_pdf.field_option_count(formEnv, annot) - 1; i >= 0 && pick < 0; i--)
                             if (native_pdf.field_option(formEnv, annot, i) == e.Value) pick = i;
                     if (pick >= 0)
                         PdfiumNative.FORM_SetIndexSelected(formEnv, page, pick, 1);
@@ -127,7 +127,7 @@ internal static class FormFillEmit
                 }
                 int r = PdfiumNative.FPDFAnnot_SetStringValue(annot, "V", e.Value ?? "");
                 log.AppendLine($"      {e.Name}: SetStringValue V={r}");
-                RegenerateAppearance(annot);
+                DropAppearance(annot);
                 return r != 0;
 
             default:
@@ -138,12 +138,12 @@ internal static class FormFillEmit
     /// <summary>Diagnostic: the result of the last <see cref="EditInto"/> call (per-field SetStringValue).</summary>
     public static string EditResultLog = "";
 
-    #region Generate appearance
+    #region Drop appearance
     /// <summary>
     /// Drops the widget's appearance, which still shows the old value. PDFium draws page objects
     /// into ink and stamp appearances only, so the widget's new appearance is drawn from /V by the
     /// form environment when EditInto loads the page again.
     /// </summary>
-    private static void RegenerateAppearance(nint annot) => PdfiumNative.FPDFAnnot_SetAP(annot, 0, null);
+    private static void DropAppearance(nint annot) => PdfiumNative.FPDFAnnot_SetAP(annot, 0, null);
     #endregion
 }

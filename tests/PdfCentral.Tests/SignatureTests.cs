@@ -82,7 +82,7 @@ public class SignatureTests
         var found = SignatureDictScanner.FindByContents(Encoding.Latin1.GetBytes(text), new[] { 0, gap, gap + 6, text.Length - gap - 6 });
 
         Assert.Equal(("Field A", "Jö", "a (b) cA", "Lab#1"), (found.FieldName, found.Name, found.Reason, found.Location));
-        Assert.Equal(("", "Signer App", "2.1"), (found.Filter, found.Producer, found.ProducerApp));
+        Assert.Equal(("", "Signer App", "2.1"), (found.Filter, found.Producer, found.ProducerVersion));
         Assert.True(found.HasDocMdp);
         Assert.Equal("", SignatureDictScanner.FindByContents(Encoding.Latin1.GetBytes(text), new[] { 0, 5, 9, 1 }).Name);
     }
