@@ -155,7 +155,7 @@ namespace PdfCentral.Controls
             await Task.Delay(400);
             Check(FormMode, "fill-in mode turned on");
 
-            int editors = 0, typed_text = 0, typed_check = 0, typed_combo = 0;
+            int editors = 0, textEditors = 0, checkEditors = 0, comboEditors = 0;
             // Text fields appear as TextBox children, toggles as a Border wrapping a CheckBox, and
             // choice fields as ComboBox. Only pages present in _active are counted.
             foreach (var pv in _active.Values)
@@ -163,13 +163,13 @@ namespace PdfCentral.Controls
                 foreach (UIElement child in pv.FormCanvas.Children)
                 {
                     editors++;
-                    if (child is TextBox) typed_text++;
-                    else if (child is Border b && b.Child is CheckBox) typed_check++;
-                    else if (child is System.Windows.Controls.ComboBox) typed_combo++;
+                    if (child is TextBox) textEditors++;
+                    else if (child is Border b && b.Child is CheckBox) checkEditors++;
+                    else if (child is System.Windows.Controls.ComboBox) comboEditors++;
                 }
             }
 
-            sb.AppendLine($"      editors on screen: {editors} (text {typed_text}, check {typed_check}, drop-down {typed_combo})");
+            sb.AppendLine($"      editors on screen: {editors} (text {textEditors}, check {checkEditors}, drop-down {comboEditors})");
             Check(editors > 0, "editors were laid over the fields");
             // DrawFormFields ties IsHitTestVisible to the mode, so this shows that the redraw ran
             // with the mode on.
@@ -248,7 +248,7 @@ namespace PdfCentral.Controls
             return sb.ToString();
         }
 
-        internal void ScrollToForTest(int page, double offset)
+        internal void ScrollToPageOffset(int page, double offset)
         {
             // Without page tops there is no layout to scroll within, so the call does nothing.
             if (_tops == null) return;

@@ -75,16 +75,16 @@ public partial class DocumentView
         {
             // A note is a 20×20 box centred on the click. The tool is reset to None afterwards so
             // the next click selects rather than drops another note.
-            var after = new PdfAnnotation
+            var note = new PdfAnnotation
             {
                 Page = pageNum, Kind = AnnotKind.Note,
                 Color = MarkupColor, Author = Environment.UserName,
                 Bounds = new Rect(pagePt.X - 10, pagePt.Y - 10, 20, 20)
             };
-            AddAnnot(after);
+            AddAnnot(note);
             SetTool(MarkupTool.None);
-            SelectAnnot(after);
-            OpenNoteEditor(after);
+            SelectAnnot(note);
+            OpenNoteEditor(note);
             return true;
         }
 
@@ -208,8 +208,8 @@ public partial class DocumentView
                 if (h >= 0)
                 {
                     // Handles 0 and 4 are top-left and bottom-right, 2 and 6 are top-right and
-                    // bottom-left, 1 and 5 are top and bottom middle, and 3 and 7 are the left and
-                    // right middle.
+                    // bottom-left, 1 and 5 are top and bottom middle, and 3 and 7 are the right and
+                    // left middle.
                     Sheet.Cursor = h is 0 or 4 ? Cursors.SizeNWSE
                         : h is 2 or 6 ? Cursors.SizeNESW
                         : h is 1 or 5 ? Cursors.SizeNS

@@ -269,8 +269,8 @@ public partial class DocumentView : UserControl, IDisposable
         // With no usable text, the Find box opens without pre-filled text.
         if (string.IsNullOrWhiteSpace(text)) { ShowFind(); return; }
         // Only the first line is searched: "alpha\nbeta" becomes "alpha".
-        var one = text.IndexOfAny(new[] { '\r', '\n' });
-        if (one >= 0) { text = text[..one]; }   // one search box, one line
+        var lineBreak = text.IndexOfAny(new[] { '\r', '\n' });
+        if (lineBreak >= 0) { text = text[..lineBreak]; }   // one search box, one line
         SetFindText(text.Trim());
     }
 
@@ -285,15 +285,15 @@ public partial class DocumentView : UserControl, IDisposable
         var sb = new System.Text.StringBuilder();
         for (int p = ap; p <= bp; p++)
         {
-            var pt = TextFor(p, false);
+            var text = TextFor(p, false);
             // A page with no text is skipped entirely, including the space that would follow it.
-            if (pt == null) { continue; }
+            if (text == null) { continue; }
             // Indices are clamped to the page text and only the end pages are cut. A selection
             // from page 2 index 10 to page 4 index 5 takes page 2 from index 10 on, all of page 3,
             // and page 4 up to index 5, joined by spaces.
-            int i0 = p == ap ? Math.Clamp(ai, 0, pt.Text.Length) : 0;
-            int i1 = p == bp ? Math.Clamp(bi, 0, pt.Text.Length) : pt.Text.Length;
-            if (i1 > i0) { sb.Append(pt.Text, i0, i1 - i0); }
+            int i0 = p == ap ? Math.Clamp(ai, 0, text.Text.Length) : 0;
+            int i1 = p == bp ? Math.Clamp(bi, 0, text.Text.Length) : text.Text.Length;
+            if (i1 > i0) { sb.Append(text.Text, i0, i1 - i0); }
             if (p < bp) { sb.Append(' '); }
         }
         // An empty result becomes null, so callers test one case.
@@ -463,11 +463,11 @@ public partial class DocumentView : UserControl, IDisposable
         if (!HasSelection) { return false; }
         var (ap, ai, bp, bi) = OrderedSelection();
         if (page < ap || page > bp) { return false; }
-        var pt2 = TextFor(page, false);
-        if (pt2 == null) { return false; }
+        var text = TextFor(page, false);
+        if (text == null) { return false; }
         int i0 = page == ap ? ai : 0;
-        int i1 = page == bp ? bi : pt2.Boxes.Length;
-        foreach (var r in LineRects(pt2, i0, i1))
+        int i1 = page == bp ? bi : text.Boxes.Length;
+        foreach (var r in LineRects(text, i0, i1))
         {
             if (r.Contains(pt)) { return true; }
         }
