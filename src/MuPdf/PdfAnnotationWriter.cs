@@ -328,8 +328,8 @@ internal static class PdfAnnotationWriter
         // Inflating a 10 x 10 rect by 2 gives 14 x 14 around the same centre.
         r.Inflate(inflate, inflate);
         var (l, rr, top, bottom) = ToBottomUp(r, page);
-        var rect2 = new MuPdfSession.PdfRect { x0 = (float)l, y0 = (float)top, x1 = (float)rr, y1 = (float)bottom };
-        MuPdfSession.SetRect(annot, ref rect2);
+        var pdfRect = new MuPdfSession.PdfRect { x0 = (float)l, y0 = (float)top, x1 = (float)rr, y1 = (float)bottom };
+        MuPdfSession.SetRect(annot, ref pdfRect);
     }
 
     /// <summary>Shown page-point rect (top-left origin) ⇒ left, right, top and bottom in PDF user space.</summary>
