@@ -8,7 +8,7 @@ namespace PdfCentral.Native;
 /// <para>
 /// - Text / combo / list: typed, or picked from the options, through the form environment, which
 ///   writes the field's value and redraws its widgets when focus ends; without one,
-///   <c>FPDFAnnot_SetStringValue("V")</c>, then the widget's appearance is redrawn.
+///   <c>FPDFAnnot_SetStringValue("V")</c>, then the widget's old appearance is dropped.
 /// - CheckBox / RadioButton: a click through the form environment when the state differs, which
 ///   writes /V and /AS as names, and focus ended so the click stands before the next; without
 ///   one, <c>FPDFAnnot_SetStringValue("V")</c> and <c>FPDFAnnot_SetStringValue("AS", v)</c>.
